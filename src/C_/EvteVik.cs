@@ -1583,6 +1583,8 @@ namespace BellaRen
             string pageUrl = HttpContext.Current.Request.Url.AbsoluteUri;  // current url
             string license = _LicenseKey;  // license key
 
+            isTile = HttpContext.Current.Request.QueryString["wp"] != null;
+
             // overwrite any properties with arguments passed in the querystring (and 'template' key
             string key = HttpContext.Current.Request.QueryString["template"];          
             if (!string.IsNullOrEmpty(key))
@@ -2023,7 +2025,6 @@ namespace BellaRen
             if (trace) dmp += "<li>Mode=" + mode;
 
             isDlg = HttpContext.Current.Request.QueryString["IsDlg"] != null;
-            isTile = HttpContext.Current.Request.QueryString["wp"] != null;
 
             // handle web part manager (only on non Dialog pages)
             bool isDesigned = false;
@@ -2032,20 +2033,20 @@ namespace BellaRen
             {
                 try 
                 {
-                    WebPartManager current = WebPartManager.GetCurrentWebPartManager(Page);
+                    WebPartManager current = System.Web.UI.WebControls.WebParts.WebPartManager.GetCurrentWebPartManager(Page);
                     isModalDialog = (current != null);
 
                     if (isModalDialog)
                     {
                         // in edit mode?
-                        if (current.DisplayMode == WebPartManager.EditDisplayMode)
+                        if (current.DisplayMode == System.Web.UI.WebControls.WebParts.WebPartManager.EditDisplayMode)
                         {
                             wpEditing = true;
                         }
                         if (trace) dmp += "<li>wpEditing=" + wpEditing;
 
                         // in design mode?
-                        if (current.DisplayMode == WebPartManager.DesignDisplayMode)
+                        if (current.DisplayMode == System.Web.UI.WebControls.WebParts.WebPartManager.DesignDisplayMode)
                         {
                             isDesigned = true;
                         }
@@ -3651,12 +3652,12 @@ namespace BellaRen
                 bool isModalDialog = false;
                 try
                 {
-                    WebPartManager current = WebPartManager.GetCurrentWebPartManager(Page);
+                    WebPartManager current = System.Web.UI.WebControls.WebParts.WebPartManager.GetCurrentWebPartManager(Page);
                     isModalDialog = (current != null);
                     if (isModalDialog)
                     {
                         // in edit mode?
-                        if (current.DisplayMode == WebPartManager.EditDisplayMode)
+                        if (current.DisplayMode == System.Web.UI.WebControls.WebParts.WebPartManager.EditDisplayMode)
                         {
                             wpEditing = true;
                         }
