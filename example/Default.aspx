@@ -11,9 +11,9 @@
   <demo:DemoZone ID="Zone1" runat="server">
     <ae:EvteVik ID="DemoForm" runat="server" Title="Demo record"
       StrConnection="Data Source=127.0.0.1,14330;Initial Catalog=bellaren;User ID=bellaren;Password={pwd}"
-      InnerPassword="bellaren"
+      InnerPassword="demopass"
       DBTable="Demo" IDColumn="ID"
-      FormColumns="ID,[[Main]]*Title|Title:a short name for the record,Notes/M40-3,*Quantity,Price,Active|Active?,DueDate,StartTime,-Category,%Tags,Email/email,[[Place]]Country,City,!CreatedBy={userid}"
+      FormColumns="ID,[[Main]]*Title|Title:a short name for the record,Notes/M40-3,*Quantity,Price,Active|Active?,DueDate,StartTime,-Category,Tags,Email/email,[[Place]]Country,City,!CreatedBy={userid}"
       LookupColumns="Category=SELECT Name, ID FROM Categories;%Tags=red:red|green:green|blue:blue;Country=SELECT Name, Name FROM Countries/child=City;City=SELECT Name, Name FROM Cities WHERE Country='{v}'/parent=Country"
       HeaderText="Record {ID}: {Title}" AllowDelete="true"
       Options="footer=Demo form footer" />
