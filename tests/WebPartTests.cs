@@ -1,0 +1,209 @@
+// The web part's jobs, each run on the started example as a user would: GET the page, POST the form back, read MariaDB.
+using System.Net;
+using Xunit;
+
+namespace BellaRen.Tests
+{
+    public class WebPartTests
+    {
+        private static readonly string Sql = "Data Source=127.0.0.1," + (Environment.GetEnvironmentVariable("BELLAREN_SQL_PORT") ?? "14330") + ";Initial Catalog=bellaren;User ID=bellaren";
+
+        // a parameter file for the demo table, with the given lines added
+        private static string Form(string key, string extra = "")
+        {
+            Site.Template(key, "connectionstring=" + Sql + ";Password={pwd}\npassword=demopass\ndatabasetable=Demo\nidcolumn=ID\n" +
+                "formfields=ID,*Title,Notes,*Quantity,Price,Active,DueDate,Email/email,Category,Tags,!CreatedBy={userid}\n" +
+                "lookupcolumns=Category=SELECT Name, ID FROM Categories/default=3;%Tags=SELECT Name, Value, Preset, Color, Enabled FROM Tags\n" + extra);
+            return "?template=" + key;
+        }
+
+        private static long NewRow(string title)
+        {
+            return Convert.ToInt64(Site.Db("INSERT INTO Demo (Title, Quantity, Price, Category) VALUES ('" + title + "', 1, 2.00, 1); SELECT LAST_INSERT_ID()"));
+        }
+
+        private static HttpResponseMessage Save(string query, Dictionary<string, string> changes, string button = "AESQLUpdateButton")
+        {
+            return Site.Post(query, Site.Get(query), button, changes);
+        }
+
+        [Fact]
+        public void DisabledDrawsNothing()
+        {
+            Assert.Matches("<div id=\"DemoForm\" class=\"\"></div>", Site.Get("?ID=1&AEdisabled=1"));
+        }
+
+        [Fact]
+        public void ToolPaneShowsEditorPart()
+        {
+            string page = Site.Get("?ToolPaneView=2");
+            Assert.Contains("XY SQL Edit Web Part", page);
+            Assert.Contains("Version 1.2.11", page);
+        }
+
+        [Fact]
+        public void TraceListsStepsAndHidesPassword()
+        {
+            string page = Site.Get("?ID=1&AEtrace=1");
+            Assert.Contains("TRACE", page);
+            Assert.Contains("<li>Version=1.2.11", page);
+            Assert.Contains("Password=***", page);
+            Assert.DoesNotContain("demopass", page);
+        }
+
+        [Fact]
+        public void MissingTableOrConnectionIsReported()
+        {
+            Site.Template("t-notable", "connectionstring=" + Sql + "\ndatabasetable=\n");
+            Assert.Contains("No Database Table specified!", Site.Get("?template=t-notable&ID=1"));
+            Assert.Contains("Parameter File not found:", Site.Get("?template=t-missing&ID=1"));
+        }
+
+        [Fact]
+        public void ShowsRecordWithEachControl()
+        {
+            string page = Site.Get("?ID=1");
+            Assert.Contains("<div class=aeformheader>Record 1: First record</div>", page);
+            Assert.Contains("value=\"First record\" size=\"30\" maxlength=\"100\"", page);
+            Assert.Contains("<p class=aeformcomment style='margin-top:3px'>a short name for the record</p>", page);
+            Assert.Contains("<span style='color:red;font-weight:bold'>*</span><span class='aeformlabel aeformlabel1'>Title:</span>", page);
+            Assert.Matches("<textarea cols=\"40\" rows=\"3\"[^>]*>\\s*Some notes\non two lines</textarea>", page);
+            Assert.Contains("value=\"12.50\"", page);
+            Assert.Matches("id=\"DemoForm_EvteVikCheckbox5\" type=\"checkbox\" [^>]*checked", page);
+            Assert.Contains("value=\"3/14/2026\" name=\"DemoForm$EvteVikDatePicker6$EvteVikDatePicker6Date\"", page);
+            Assert.Contains("value=\"09:30\"", page);
+            Assert.Contains("<option selected=\"selected\" value=\"2\">Software</option>", page);
+            Assert.Contains("AESETabClick(\"Place\")", page);
+            Assert.Contains("<hr style='border:0;background:silver;height:1px'>", page);
+            Assert.Contains("Demo form footer", page);
+            Assert.DoesNotContain("aeformlabel13", page);
+        }
+
+        [Fact]
+        public void SavesWithDataAdapter()
+        {
+            long id = NewRow("adapter");
+            Save(Form("t-save") + "&ID=" + id, new() { ["EvteVikTextbox1"] = "saved by adapter", ["EvteVikTextbox3"] = "42" });
+            Assert.Equal("saved by adapter", Site.Db("SELECT Title FROM Demo WHERE ID=" + id));
+            Assert.Equal(42, Convert.ToInt32(Site.Db("SELECT Quantity FROM Demo WHERE ID=" + id)));
+        }
+
+        [Fact]
+        public void SavesWithExplicitUpdate()
+        {
+            long id = NewRow("explicit");
+            Save(Form("t-explicit", "explicitupdate=true") + "&ID=" + id, new() { ["EvteVikTextbox1"] = "saved explicitly", ["EvteVikTextbox4"] = "7.25" });
+            Assert.Equal("saved explicitly", Site.Db("SELECT Title FROM Demo WHERE ID=" + id));
+            Assert.Equal(7.25m, Site.Db("SELECT Price FROM Demo WHERE ID=" + id));
+        }
+
+        [Fact]
+        public void ValidatorsRefuseBadInput()
+        {
+            long id = NewRow("valid");
+            string query = Form("t-save") + "&ID=" + id;
+            Save(query, new() { ["EvteVikTextbox1"] = "" });
+            Save(query, new() { ["EvteVikTextbox1"] = "letters", ["EvteVikTextbox3"] = "abc" });
+            Save(query, new() { ["EvteVikTextbox1"] = "mail", ["EvteVikTextbox7"] = "not-an-address" });
+            Assert.Equal("valid", Site.Db("SELECT Title FROM Demo WHERE ID=" + id));
+        }
+
+        [Theory]
+        [InlineData("false")]
+        [InlineData("true")]
+        public void AddsRecordWithPresets(string explicitUpdate)
+        {
+            string title = "added " + explicitUpdate + " " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            string page = Site.Get(Form("t-add" + explicitUpdate, "explicitupdate=" + explicitUpdate) + "&addNew=1");
+            Assert.Contains("<option selected=\"selected\" value=\"3\">Service</option>", page);
+            Site.Post(Form("t-add" + explicitUpdate, "explicitupdate=" + explicitUpdate) + "&addNew=1", page, "AESQLUpdateButton", new() { ["EvteVikTextbox1"] = title, ["EvteVikTextbox3"] = "3" });
+            Assert.Equal("contoso\\demo", Site.Db("SELECT CreatedBy FROM Demo WHERE Title='" + title + "'"));
+            Assert.Equal(3, Convert.ToInt32(Site.Db("SELECT Category FROM Demo WHERE Title='" + title + "'")));
+        }
+
+        [Theory]
+        [InlineData("false")]
+        [InlineData("true")]
+        public void DeletesRecord(string explicitUpdate)
+        {
+            long id = NewRow("delete");
+            Save(Form("t-del" + explicitUpdate, "allowdelete=true\nexplicitupdate=" + explicitUpdate) + "&ID=" + id, null, "AESQLDeleteButton");
+            Assert.Equal(0L, Convert.ToInt64(Site.Db("SELECT COUNT(*) FROM Demo WHERE ID=" + id)));
+        }
+
+        [Fact]
+        public void MultiChoiceLookupSavesCheckedValues()
+        {
+            long id = NewRow("tags");
+            string query = Form("t-save") + "&ID=" + id;
+            string page = Site.Get(query);
+            Assert.Contains("style=\"color:#c00\"", page);
+            Assert.Matches("<input id=\"[^\"]*EvteVikCombo9_0\" type=\"checkbox\" [^>]*disabled", page);
+            Site.Post(query, page, "AESQLUpdateButton", new() { ["EvteVikCombo9$2"] = "red", ["EvteVikCombo8"] = "2" });
+            Assert.Equal("green,red", Site.Db("SELECT Tags FROM Demo WHERE ID=" + id));
+            Assert.Equal(2, Convert.ToInt32(Site.Db("SELECT Category FROM Demo WHERE ID=" + id)));
+        }
+
+        [Fact]
+        public void TextListLookupAndStoredProcedureLookup()
+        {
+            string page = Site.Get(Form("t-lists", "lookupcolumns=Category=$CategoryList:@minId=2;Email=a@contoso.example:A|b@contoso.example:B") + "&ID=1");
+            Assert.DoesNotContain(">Hardware</option>", page);
+            Assert.Contains("<option value=\"3\">Service</option>", page);
+            Assert.Contains("<option value=\"a@contoso.example\">A</option>", page);
+        }
+
+        [Fact]
+        public void CascadingDropdownReloadsChildList()
+        {
+            string page = Site.Get("?ID=1");
+            var response = Site.Post("?ID=1", page, "__EVENTTARGET", new() { ["EvteVikCombo11"] = "Germany", ["__EVENTTARGET"] = Site.Name(page, "EvteVikCombo11") });
+            string text = Site.Text(response);
+            Assert.Contains(">Berlin</option>", text);
+            Assert.DoesNotContain(">Paris</option>", text);
+        }
+
+        [Theory]
+        [InlineData("retry me", ">Retry</button>")]
+        [InlineData("ok then", ">OK</button>")]
+        public void StoredProcedureAnswersWithMessage(string title, string button)
+        {
+            long id = NewRow("sp");
+            string query = Form("t-sp", "explicitupdate=true\noptions=storedprocedure=SaveDemo;@id={ID};@title={Title}|spreturncode=rc|spreturnmessage=@msg|spredirect=@redir") + "&ID=" + id;
+            string text = Site.Text(Save(query, new() { ["EvteVikTextbox1"] = title }));
+            Assert.Contains("Saved record " + id + ": " + title, text);
+            Assert.Contains(button, text);
+            Assert.Equal(title, Site.Db("SELECT Title FROM Demo WHERE ID=" + id));
+        }
+
+        [Fact]
+        public void StoredProcedureRedirects()
+        {
+            long id = NewRow("sp");
+            string query = Form("t-sp", "explicitupdate=true\noptions=storedprocedure=SaveDemo;@id={ID};@title={Title}|spreturncode=rc|spreturnmessage=@msg|spredirect=@redir") + "&ID=" + id;
+            var response = Save(query, new() { ["EvteVikTextbox1"] = "redirect me" });
+            Assert.Equal(HttpStatusCode.Found, response.StatusCode);
+            Assert.EndsWith("/Default.aspx?ID=" + id + "&IsDlg=1", response.Headers.Location.ToString());
+        }
+
+        [Fact]
+        public void ReadOnlyFormHasNoButtons()
+        {
+            string page = Site.Get(Form("t-ro", "readonly=true\nallowdelete=true") + "&ID=1");
+            Assert.Contains("readonly=\"readonly\"", page);
+            Assert.DoesNotContain("AESQLUpdateButton", page);
+            Assert.DoesNotContain("AESQLDeleteButton", page);
+        }
+
+        [Fact]
+        public void ConnectionStringSources()
+        {
+            Site.Template("t-named", "connectionstring=[demo]\npassword=demopass\ndatabasetable=Demo\nidcolumn=ID\nformfields=ID,Title\n");
+            Assert.Contains("value=\"First record\"", Site.Get("?template=t-named&ID=1"));
+            Site.Template("t-mapped", "connectionstring=Data Source=127.0.0.1,14330;Initial Catalog=demo;User ID=bellaren\npassword=demopass\ndatabasetable=Demo\nidcolumn=ID\nformfields=ID,Title\n");
+            Assert.Contains("value=\"First record\"", Site.Get("?template=t-mapped&ID=1"));
+            Site.Template("t-wrong", "connectionstring=" + Sql + ";Password={pwd}\npassword=wrong\ndatabasetable=Demo\nidcolumn=ID\nformfields=ID,Title\n");
+            Assert.Contains("Login failed for user 'bellaren'.", Site.Get("?template=t-wrong&ID=1"));
+        }
+    }
+}
