@@ -58,7 +58,6 @@ namespace SqlServer
                     byte type;
                     byte[] message = ReadMessage(out type);
                     if (message == null) break;
-                    if (Environment.GetEnvironmentVariable("BELLAREN_TDS_TRACE") != null) Console.WriteLine("message 0x" + type.ToString("X2") + " " + message.Length);
                     var w = new TokenWriter();
                     switch (type)
                     {
@@ -119,7 +118,6 @@ namespace SqlServer
         private void Send(TokenWriter w)
         {
             byte[] data = w.ToArray();
-            if (Environment.GetEnvironmentVariable("BELLAREN_TDS_TRACE") != null) Console.WriteLine(BitConverter.ToString(data));
             int offset = 0;
             do
             {
@@ -326,7 +324,7 @@ namespace SqlServer
                 for (int i = 0; i < cols.Count; i++)
                 {
                     DbColumn s = schema[i];
-                    int flags = (s.AllowDBNull != false ? 0x01 : 0) | (s.IsAutoIncrement == true ? 0x10 : 0x04) | (browse && s.IsKey == true ? 0x4000 : 0);
+                    int flags = (s.AllowDBNull != false ? 0x01 : 0) | (s.IsAutoIncrement == true ? 0x10 : 0x08) | (browse && s.IsKey == true ? 0x4000 : 0);
                     w.Int(0); w.UShort(flags); cols[i].WriteTypeInfo(w); w.BVarChar(s.ColumnName);
                 }
                 if (browse) BrowseInfo(schema, w);
