@@ -8,35 +8,35 @@ using System.Web.UI.WebControls.WebParts;
 
 namespace Example
 {
-public class DemoZone : Control
-{
-    private static readonly MethodInfo renderContents = typeof(WebControl).GetMethod("RenderContents", BindingFlags.Instance | BindingFlags.NonPublic);
-
-    private static void RenderPart(HtmlTextWriter writer, WebControl part)
+    public class DemoZone : Control
     {
-        writer.Write("<div id=\"" + part.ClientID + "\" class=\"" + part.CssClass + "\">");
-        renderContents.Invoke(part, new object[] { writer });
-        writer.Write("</div>");
-    }
+        private static readonly MethodInfo renderContents = typeof(WebControl).GetMethod("RenderContents", BindingFlags.Instance | BindingFlags.NonPublic);
 
-    protected override void Render(HtmlTextWriter writer)
-    {
-        foreach (Control control in Controls)
+        private static void RenderPart(HtmlTextWriter writer, WebControl part)
         {
-            WebPart part = control as WebPart;
-            if (part == null)
+            writer.Write("<div id=\"" + part.ClientID + "\" class=\"" + part.CssClass + "\">");
+            renderContents.Invoke(part, new object[] { writer });
+            writer.Write("</div>");
+        }
+
+        protected override void Render(HtmlTextWriter writer)
+        {
+            foreach (Control control in Controls)
             {
-                control.RenderControl(writer);
-                continue;
-            }
-            RenderPart(writer, part);
-            if (Page.Request.QueryString["ToolPaneView"] == "2")
-            {
-                // Mono's WebPart has no CreateEditorParts: the web part's own method is called by name
-                object editors = part.GetType().GetMethod("CreateEditorParts").Invoke(part, null);
-                foreach (EditorPart editor in (EditorPartCollection)editors) RenderPart(writer, editor);
+                WebPart part = control as WebPart;
+                if (part == null)
+                {
+                    control.RenderControl(writer);
+                    continue;
+                }
+                RenderPart(writer, part);
+                if (Page.Request.QueryString["ToolPaneView"] == "2")
+                {
+                    // Mono's WebPart has no CreateEditorParts: the web part's own method is called by name
+                    object editors = part.GetType().GetMethod("CreateEditorParts").Invoke(part, null);
+                    foreach (EditorPart editor in (EditorPartCollection)editors) RenderPart(writer, editor);
+                }
             }
         }
     }
-}
 }
