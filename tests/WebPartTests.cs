@@ -151,13 +151,18 @@ namespace BellaRen.Tests
             Assert.Contains("<option value=\"a@contoso.example\">A</option>", page);
         }
 
+        private static string StoredProcedureForm(long id)
+        {
+            return Form("t-sp", "explicitupdate=true\noptions=storedprocedure=SaveDemo;@id={ID};@title={Title}|spreturncode=rc|spreturnmessage=@msg|spredirect=@redir") + "&ID=" + id;
+        }
+
         [Theory]
         [InlineData("retry me", ">Retry</button>")]
         [InlineData("ok then", ">OK</button>")]
         public void StoredProcedureAnswersWithMessage(string title, string button)
         {
             long id = NewRow("sp");
-            string query = Form("t-sp", "explicitupdate=true\noptions=storedprocedure=SaveDemo;@id={ID};@title={Title}|spreturncode=rc|spreturnmessage=@msg|spredirect=@redir") + "&ID=" + id;
+            string query = StoredProcedureForm(id);
             string text = Site.Text(Save(query, new() { ["EvteVikTextbox1"] = title }));
             Assert.Contains("Saved record " + id + ": " + title, text);
             Assert.Contains(button, text);
@@ -168,7 +173,7 @@ namespace BellaRen.Tests
         public void StoredProcedureRedirects()
         {
             long id = NewRow("sp");
-            string query = Form("t-sp", "explicitupdate=true\noptions=storedprocedure=SaveDemo;@id={ID};@title={Title}|spreturncode=rc|spreturnmessage=@msg|spredirect=@redir") + "&ID=" + id;
+            string query = StoredProcedureForm(id);
             var response = Save(query, new() { ["EvteVikTextbox1"] = "redirect me" });
             Assert.Equal(HttpStatusCode.Found, response.StatusCode);
             Assert.EndsWith("/Default.aspx?ID=" + id + "&IsDlg=1", response.Headers.Location.ToString());
