@@ -606,6 +606,7 @@ namespace BellaRen
                                     v += chck[i].Items[k].Value;
                                 }
                             }
+                            dr[i] = v;
                         }
                         else
                         {
