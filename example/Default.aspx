@@ -1,7 +1,9 @@
-<%@ Page Language="C#" %>
+<%@ Page Language="C#" EnableEventValidation="false" %>
 <%@ Register TagPrefix="ae" Namespace="BellaRen" Assembly="BellaRen" %>
 <%@ Register TagPrefix="demo" Namespace="Example" %>
-<%-- The example page: the EvteVik web part with its properties set as SharePoint's personalization would set them. --%>
+<%-- The example page: the EvteVik web part with its properties set as SharePoint's personalization would set them.
+     The part draws only its message on a postback, so after a cascading dropdown's async postback the form's fields are not
+     registered for event validation: the host page turns it off. --%>
 <!DOCTYPE html>
 <html>
 <head runat="server"><title>BellaRen example</title></head>

@@ -1,6 +1,7 @@
 // The example's web part zone, as SharePoint's zone draws the chrome: it writes each web part's outer <div>
 // (ClientID, CssClass) and its contents, since Mono's WebPart cannot render its own outer tag (Direction throws).
 // With ?ToolPaneView=2 it also draws the part's editor parts, as SharePoint's tool pane does.
+// In an async postback ASP.NET draws the update panels by themselves; Mono draws them only inside their parent, so the zone does.
 using System.Reflection;
 using System.Web.UI;
 using System.Web.UI.WebControls;
@@ -30,6 +31,13 @@ namespace Example
                     continue;
                 }
                 RenderPart(writer, part);
+                ScriptManager manager = ScriptManager.GetCurrent(Page);
+                if (manager != null && manager.IsInAsyncPostBack)
+                {
+                    // Mono's Part hides Control.Controls with an empty collection of its own
+                    foreach (Control child in ((Control)part).Controls)
+                        if (child is UpdatePanel) child.RenderControl(writer);
+                }
                 if (Page.Request.QueryString["ToolPaneView"] == "2")
                 {
                     // Mono's WebPart has no CreateEditorParts: the web part's own method is called by name
