@@ -37,6 +37,19 @@ namespace BellaRen.Tests
             return http.PostAsync(Url + query, new FormUrlEncodedContent(fields)).Result;
         }
 
+        // an async postback from a control in an update panel, as ASP.NET AJAX sends it; answers the delta
+        public static string Delta(string query, string page, string control, Dictionary<string, string> changes)
+        {
+            var fields = Fields(page);
+            foreach (var change in changes) fields[Name(page, change.Key)] = change.Value;
+            fields["ScriptManager1"] = Regex.Match(page, "_updateControls\\(\\['t([^']*)'").Groups[1].Value + "|" + Name(page, control);
+            fields["__EVENTTARGET"] = Name(page, control);
+            fields["__ASYNCPOST"] = "true";
+            var request = new HttpRequestMessage(HttpMethod.Post, Url + query) { Content = new FormUrlEncodedContent(fields) };
+            request.Headers.Add("X-MicrosoftAjax", "Delta=true");
+            return Text(http.SendAsync(request).Result);
+        }
+
         public static string Text(HttpResponseMessage response)
         {
             return response.Content.ReadAsStringAsync().Result;

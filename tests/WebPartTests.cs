@@ -1,5 +1,6 @@
 // The web part's jobs, each run on the started example as a user would: GET the page, POST the form back, read MariaDB.
 using System.Net;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace BellaRen.Tests
@@ -79,6 +80,16 @@ namespace BellaRen.Tests
         }
 
         [Fact]
+        public void SqlHeaderAndVerticalLayout()
+        {
+            Site.Template("t-header", "connectionstring=" + Sql + ";Password={pwd}\npassword=demopass\ndatabasetable=Demo\nidcolumn=ID\nformfields=ID,Title\n" +
+                "headertext=SELECT CONCAT('Mail ', Email) FROM Demo WHERE ID={id}\nlayout=vertical\n");
+            string page = Site.Get("?template=t-header&ID=1");
+            Assert.Contains("<div class=aeformheader>Mail first@contoso.example</div>", page);
+            Assert.Matches("Title:</span>&nbsp;</span><br/><input ", page);
+        }
+
+        [Fact]
         public void SavesWithDataAdapter()
         {
             long id = NewRow("adapter");
@@ -120,6 +131,20 @@ namespace BellaRen.Tests
             Assert.Equal(3, Convert.ToInt32(Site.Db("SELECT Category FROM Demo WHERE Title='" + title + "'")));
         }
 
+        [Fact]
+        public void AddsRecordsOneAfterAnotherWithDateAndUrlPresets()
+        {
+            string query = "?template=t-add2&mail=preset@contoso.example";
+            Site.Template("t-add2", "connectionstring=" + Sql + ";Password={pwd}\npassword=demopass\ndatabasetable=Demo\nidcolumn=ID\n" +
+                "formfields=ID,*Title,Notes={url},*Quantity,DueDate={today},Email={mail}\noptions=addnew=2\n");
+            string title = "standalone " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            string text = Site.Text(Save(query, new() { ["EvteVikTextbox1"] = title, ["EvteVikTextbox3"] = "4" }));
+            Assert.Contains("name=\"DemoForm$EvteVikTextbox1\" id=", text);
+            Assert.Equal(Site.Url + query, Site.Db("SELECT Notes FROM Demo WHERE Title='" + title + "'"));
+            Assert.Equal(DateTime.Today, Site.Db("SELECT DueDate FROM Demo WHERE Title='" + title + "'"));
+            Assert.Equal("preset@contoso.example", Site.Db("SELECT Email FROM Demo WHERE Title='" + title + "'"));
+        }
+
         [Theory]
         [InlineData("false")]
         [InlineData("true")]
@@ -138,8 +163,24 @@ namespace BellaRen.Tests
             string page = Site.Get(query);
             Assert.Contains("style=\"color:#c00\"", page);
             Assert.Matches("<input id=\"[^\"]*EvteVikCombo9_0\" type=\"checkbox\" [^>]*disabled", page);
-            Site.Post(query, page, "AESQLUpdateButton", new() { ["EvteVikCombo8"] = "2" });
+            Site.Post(query, page, "AESQLUpdateButton", new() { ["EvteVikCombo8"] = "2", ["EvteVikCombo9$2"] = "red" });
             Assert.Equal(2, Convert.ToInt32(Site.Db("SELECT Category FROM Demo WHERE ID=" + id)));
+            Assert.Equal("green,red", Site.Db("SELECT Tags FROM Demo WHERE ID=" + id));
+        }
+
+        [Fact]
+        public void CascadingDropdownReloadsChildAndSaves()
+        {
+            long id = Convert.ToInt64(Site.Db("INSERT INTO Demo (Title, Country, City) VALUES ('cascade', 'France', 'Paris'); SELECT LAST_INSERT_ID()"));
+            string query = "?ID=" + id;
+            string page = Site.Get(query);
+            string delta = Site.Delta(query, page, "EvteVikCombo11", new() { ["EvteVikCombo11"] = "Germany" });
+            Assert.Contains("<option value=\"Hamburg\">Hamburg</option>", delta);
+            Assert.DoesNotContain("Paris", delta);
+            var changes = new Dictionary<string, string> { ["EvteVikCombo11"] = "Germany", ["EvteVikCombo12"] = "Hamburg" };
+            foreach (Match m in Regex.Matches(delta, "\\|hiddenField\\|([^|]*)\\|([^|]*)")) changes[m.Groups[1].Value] = m.Groups[2].Value;
+            Site.Post(query, page, "AESQLUpdateButton", changes);
+            Assert.Equal("Hamburg", Site.Db("SELECT City FROM Demo WHERE ID=" + id));
         }
 
         [Fact]
