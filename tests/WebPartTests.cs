@@ -76,6 +76,7 @@ namespace BellaRen.Tests
             Assert.Contains("<option selected=\"selected\" value=\"2\">Software</option>", page);
             Assert.Contains("AESETabClick(\"Place\")", page);
             Assert.Contains("<hr style='border:0;background:silver;height:1px'>", page);
+            Assert.Contains("value=\"contoso\\admin\" size=\"30\" maxlength=\"100\" readonly=\"ReadOnly\"", page);
             Assert.Contains("Demo form footer", page);
         }
 
