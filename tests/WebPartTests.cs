@@ -245,5 +245,52 @@ namespace BellaRen.Tests
             Site.Template("t-wrong", "connectionstring=" + Sql + ";Password={pwd}\npassword=wrong\ndatabasetable=Demo\nidcolumn=ID\nformfields=ID,Title\n");
             Assert.Contains("Login failed for user 'bellaren'.", Site.Get("?template=t-wrong&ID=1"));
         }
+
+        // ODBC: the same table through unixODBC, FreeTDS and the data source BellaRen; the strings have a UID and no PWD
+        private static string OdbcForm(string key, string connection, string extra = "")
+        {
+            Site.Template(key, "connectionstring=" + connection + "\npassword=demopass\ndatabasetable=Demo\nidcolumn=ID\n" +
+                "formfields=ID,*Title,Notes,*Quantity,Price,Active,DueDate,Email\n" + extra);
+            return "?template=" + key;
+        }
+
+        [Fact]
+        public void OdbcShowsRecordWithAppendedPassword()
+        {
+            string port = Environment.GetEnvironmentVariable("BELLAREN_SQL_PORT") ?? "14330";
+            string page = Site.Get(OdbcForm("t-odbc-driver", "Driver={FreeTDS};Server=127.0.0.1;Port=" + port + ";Database=bellaren;UID=bellaren") + "&ID=1");
+            Assert.Contains("value=\"First record\"", page);
+            Assert.Contains("value=\"12.50\"", page);
+        }
+
+        [Fact]
+        public void OdbcSavesRecord()
+        {
+            long id = NewRow("odbc");
+            Save(OdbcForm("t-odbc", "DSN=BellaRen;UID=bellaren") + "&ID=" + id, new() { ["EvteVikTextbox1"] = "saved over odbc", ["EvteVikTextbox3"] = "9" });
+            Assert.Equal("saved over odbc", Site.Db("SELECT Title FROM Demo WHERE ID=" + id));
+            Assert.Equal(9, Convert.ToInt32(Site.Db("SELECT Quantity FROM Demo WHERE ID=" + id)));
+        }
+
+        [Theory]
+        [InlineData("false")]
+        [InlineData("true")]
+        public void OdbcAddsRecord(string explicitUpdate)
+        {
+            string title = "odbc " + explicitUpdate + " " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Save(OdbcForm("t-odbc-add" + explicitUpdate, "DSN=BellaRen;UID=bellaren", "explicitupdate=" + explicitUpdate) + "&addNew=1",
+                new() { ["EvteVikTextbox1"] = title, ["EvteVikTextbox3"] = "3" });
+            Assert.Equal(3, Convert.ToInt32(Site.Db("SELECT Quantity FROM Demo WHERE Title='" + title + "'")));
+        }
+
+        [Theory]
+        [InlineData("false")]
+        [InlineData("true")]
+        public void OdbcDeletesRecord(string explicitUpdate)
+        {
+            long id = NewRow("odbc delete");
+            Save(OdbcForm("t-odbc-del" + explicitUpdate, "DSN=BellaRen;UID=bellaren", "allowdelete=true\nexplicitupdate=" + explicitUpdate) + "&ID=" + id, null, "AESQLDeleteButton");
+            Assert.Equal(0L, Convert.ToInt64(Site.Db("SELECT COUNT(*) FROM Demo WHERE ID=" + id)));
+        }
     }
 }

@@ -1,8 +1,9 @@
 // Stand-in for SQL Server: a small TDS 7.4 listener on 127.0.0.1 that hands every statement to MariaDB through
 // MySqlConnector. It speaks as much of the protocol (MS-TDS) as the web part's SqlClient and FreeTDS send:
-// PRELOGIN without encryption, LOGIN7, SQL batches, sp_executesql and named-procedure RPCs, with the T-SQL that
-// MariaDB says differently rewritten ([name], TOP n, SET FMTONLY / NO_BROWSETABLE) and MariaDB's errors turned
-// into SQL Server's.   Usage: dotnet SqlServer.dll [port]   (MariaDB: BELLAREN_MARIADB, a MySqlConnector string)
+// PRELOGIN without encryption, LOGIN7, SQL batches, sp_executesql, prepared statements and named-procedure RPCs,
+// the catalog procedures .NET's ODBC calls (sp_pkeys, sp_special_columns), with the T-SQL that MariaDB says
+// differently rewritten ([name], TOP n, SET FMTONLY / NO_BROWSETABLE) and MariaDB's errors turned into SQL Server's.
+// Usage: dotnet SqlServer.dll [port]   (MariaDB: BELLAREN_MARIADB, a MySqlConnector string)
 using System.Data;
 using System.Data.Common;
 using System.Net;
@@ -40,6 +41,7 @@ namespace SqlServer
         private MySqlConnection db;
         private bool fmtOnly;
         private bool browse;
+        private bool baseNames;
         private byte packetId;
 
         public Session(TcpClient client, string mariaDb)
@@ -201,11 +203,16 @@ namespace SqlServer
         }
 
         // ---------------------------------------------------------------- RPC
+        // the system procedures that an RPC names by number (MS-TDS ProcID)
+        private static readonly string[] ProcIds = { "", "sp_cursor", "sp_cursoropen", "sp_cursorprepare", "sp_cursorexecute", "sp_cursorprepexec",
+            "sp_cursorunprepare", "sp_cursorfetch", "sp_cursoroption", "sp_cursorclose", "sp_executesql", "sp_prepare", "sp_execute", "sp_prepexec", "sp_prepexecrpc", "sp_unprepare" };
+        private readonly Dictionary<int, string[]> prepared = new Dictionary<int, string[]>();
+
         private void Rpc(byte[] m, TokenWriter w)
         {
             var r = new TokenReader(m, HeadersLength(m));
             int nameLength = r.UShort();
-            string name = nameLength == 0xFFFF ? (r.UShort() == 10 ? "sp_executesql" : "") : r.Chars(nameLength);
+            string name = nameLength == 0xFFFF ? ProcIds[Math.Min(r.UShort(), ProcIds.Length - 1)] : r.Chars(nameLength);
             r.UShort();
             var prms = new List<RpcParam>();
             while (!r.End && r.Peek != 0x80 && r.Peek != 0xFF && r.Peek != 0xFE)
@@ -215,17 +222,94 @@ namespace SqlServer
                 p.Value = r.Value(r.TypeInfo());
                 prms.Add(p);
             }
-            if (name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
+            switch (name.ToLowerInvariant())
             {
-                Batch((string)prms[0].Value, prms.Skip(2).ToList(), w, true);
+                case "sp_executesql":
+                    Batch((string)prms[0].Value, Named(prms.Count > 1 ? prms[1] : null, prms.Skip(2)), w, true);
+                    break;
+                case "sp_prepare":
+                case "sp_prepexec":
+                    // a prepared statement: its handle comes back as the first (output) parameter
+                    int handle = prepared.Count + 1;
+                    prepared[handle] = new[] { (string)prms[1].Value, (string)prms[2].Value };
+                    if (name.Equals("sp_prepexec", StringComparison.OrdinalIgnoreCase))
+                    {
+                        Batch(prepared[handle][1], Named(prms[1], prms.Skip(3)), w, true);
+                    }
+                    else
+                    {
+                        // sp_prepare describes the statement's result set without rows, as FMTONLY does; its parameters are NULL.
+                        // The description carries browse information with each column's base name: .NET's ODBC asks the driver
+                        // for it (SQL_SOPT_SS_NOBROWSETABLE) to build its commands, FreeTDS does not pass that on, and FreeTDS
+                        // keeps a base column name only where COLINFO spells it out.
+                        fmtOnly = browse = baseNames = true;
+                        Batch(prepared[handle][1], Named(prms[1], Regex.Matches(prepared[handle][0] ?? "", @"@\w+").Select(n => new RpcParam())), w, true);
+                        fmtOnly = browse = baseNames = false;
+                    }
+                    ProcEnd(w, p => p.ReturnValue(0, prms[0].Name, handle));
+                    return;
+                case "sp_execute":
+                    string[] statement = prepared[Convert.ToInt32(prms[0].Value)];
+                    Batch(statement[1], Named(new RpcParam { Value = statement[0] }, prms.Skip(1)), w, true);
+                    break;
+                case "sp_unprepare":
+                    prepared.Remove(Convert.ToInt32(prms[0].Value));
+                    break;
+                case "sp_pkeys":
+                case "sp_special_columns":
+                    Catalog(name.ToLowerInvariant(), prms, w);
+                    break;
+                default:
+                    Procedure(name, prms, w);
+                    return;
             }
-            else if (name.Equals("sp_prepexec", StringComparison.OrdinalIgnoreCase))
+            ProcEnd(w, null);
+        }
+
+        // RETURNSTATUS, the output parameters and DONEPROC that end an RPC
+        private static void ProcEnd(TokenWriter w, Action<TokenWriter> outputs)
+        {
+            w.Byte(0x79); w.Int(0);
+            if (outputs != null) outputs(w);
+            w.Done(0, 0, 0xFE);
+        }
+
+        // values without names take theirs from the declaration ("@P1 int,@P2 nvarchar(10)") in turn
+        private static List<RpcParam> Named(RpcParam declaration, IEnumerable<RpcParam> values)
+        {
+            var names = Regex.Matches(declaration == null ? "" : Convert.ToString(declaration.Value), @"@\w+").Select(n => n.Value).ToList();
+            var list = values.ToList();
+            for (int i = 0; i < list.Count && i < names.Count; i++)
             {
-                Batch((string)prms[2].Value, prms.Skip(3).ToList(), w, true);
+                if (string.IsNullOrEmpty(list[i].Name)) list[i].Name = names[i];
             }
-            else
+            return list;
+        }
+
+        // the catalog procedures behind ODBC's SQLPrimaryKeys and SQLSpecialColumns, answered from MariaDB's catalog
+        private void Catalog(string name, List<RpcParam> prms, TokenWriter w)
+        {
+            string sql = name == "sp_pkeys"
+                ? "SELECT TABLE_SCHEMA AS TABLE_QUALIFIER, 'dbo' AS TABLE_OWNER, TABLE_NAME, COLUMN_NAME, ORDINAL_POSITION AS KEY_SEQ, CONSTRAINT_NAME AS PK_NAME " +
+                  "FROM information_schema.KEY_COLUMN_USAGE WHERE TABLE_SCHEMA=DATABASE() AND CONSTRAINT_NAME='PRIMARY' AND TABLE_NAME=@table_name ORDER BY ORDINAL_POSITION"
+                // R: the columns that identify a row (the primary key); V: those updated whenever the row is (ON UPDATE)
+                : "SELECT 2 AS SCOPE, COLUMN_NAME, CASE DATA_TYPE WHEN 'int' THEN 4 WHEN 'bigint' THEN -5 WHEN 'datetime' THEN 93 WHEN 'timestamp' THEN 93 ELSE 12 END AS DATA_TYPE, " +
+                  "DATA_TYPE AS TYPE_NAME, COALESCE(NUMERIC_PRECISION, CHARACTER_MAXIMUM_LENGTH) AS `PRECISION`, COALESCE(CHARACTER_OCTET_LENGTH, NUMERIC_PRECISION) AS LENGTH, " +
+                  "NUMERIC_SCALE AS SCALE, 1 AS PSEUDO_COLUMN FROM information_schema.COLUMNS WHERE TABLE_SCHEMA=DATABASE() AND TABLE_NAME=@table_name " +
+                  "AND (@col_type='R' AND COLUMN_KEY='PRI' OR @col_type='V' AND EXTRA LIKE '%on update%') ORDER BY ORDINAL_POSITION";
+            Func<string, object> value = n => prms.Where(p => p.Name.Equals(n, StringComparison.OrdinalIgnoreCase)).Select(p => p.Value).FirstOrDefault();
+            try
             {
-                Procedure(name, prms, w);
+                using (var cmd = new MySqlCommand(sql, db))
+                {
+                    cmd.Parameters.AddWithValue("@table_name", Convert.ToString(value("@table_name") ?? prms[0].Value).Trim('[', ']'));
+                    cmd.Parameters.AddWithValue("@col_type", Convert.ToString(value("@col_type") ?? "R"));
+                    using (var reader = cmd.ExecuteReader()) Results(reader, w, 0xFF);
+                }
+            }
+            catch (MySqlException exc)
+            {
+                Error(exc, w, 0xFF);
             }
         }
 
@@ -242,16 +326,13 @@ namespace SqlServer
                         if (p.Output) mp.Direction = p.Value == null ? ParameterDirection.Output : ParameterDirection.InputOutput;
                     }
                     using (var reader = cmd.ExecuteReader()) Results(reader, w, 0xFF);
-                    w.Byte(0x79); w.Int(0);
-                    for (int i = 0; i < prms.Count; i++)
+                    ProcEnd(w, o =>
                     {
-                        if (!prms[i].Output) continue;
-                        object value = cmd.Parameters[i].Value;
-                        var col = Column.ForValue(value);
-                        w.Byte(0xAC); w.UShort(i); w.BVarChar(prms[i].Name); w.Byte(0x01); w.Int(0); w.UShort(0x01);
-                        col.WriteTypeInfo(w); col.WriteValue(w, value);
-                    }
-                    w.Done(0, 0, 0xFE);
+                        for (int i = 0; i < prms.Count; i++)
+                        {
+                            if (prms[i].Output) o.ReturnValue(i, prms[i].Name, cmd.Parameters[i].Value);
+                        }
+                    });
                 }
             }
             catch (MySqlException exc)
@@ -299,15 +380,7 @@ namespace SqlServer
             {
                 Error(exc, w, doneToken);
             }
-            if (inProc)
-            {
-                w.Byte(0x79); w.Int(0);
-                w.Done(0, 0, 0xFE);
-            }
-            else
-            {
-                w.Done(0, 0, 0xFD);
-            }
+            if (!inProc) w.Done(0, 0, 0xFD);
         }
 
         // each result set: COLMETADATA, in browse mode TABNAME and COLINFO, ROWs and a DONE with the row count
@@ -327,7 +400,7 @@ namespace SqlServer
                     int flags = (s.AllowDBNull != false ? 0x01 : 0) | (s.IsAutoIncrement == true ? 0x10 : 0x08) | (browse && s.IsKey == true ? 0x4000 : 0);
                     w.Int(0); w.UShort(flags); cols[i].WriteTypeInfo(w); w.BVarChar(s.ColumnName);
                 }
-                if (browse) BrowseInfo(schema, w);
+                if (browse) BrowseInfo(schema, w, baseNames);
                 long rows = 0;
                 while (!fmtOnly && reader.Read())
                 {
@@ -341,7 +414,7 @@ namespace SqlServer
         }
 
         // TABNAME and COLINFO: the base table and column of each column and its key flag, for SqlCommandBuilder
-        private static void BrowseInfo(System.Collections.ObjectModel.ReadOnlyCollection<DbColumn> schema, TokenWriter w)
+        private static void BrowseInfo(System.Collections.ObjectModel.ReadOnlyCollection<DbColumn> schema, TokenWriter w, bool baseNames)
         {
             var tables = schema.Where(s => !string.IsNullOrEmpty(s.BaseTableName)).Select(s => s.BaseTableName).Distinct().ToList();
             var t = new TokenWriter();
@@ -352,7 +425,7 @@ namespace SqlServer
             {
                 DbColumn s = schema[i];
                 int table = tables.IndexOf(s.BaseTableName ?? "") + 1;
-                bool renamed = table > 0 && s.BaseColumnName != s.ColumnName;
+                bool renamed = table > 0 && (baseNames || s.BaseColumnName != s.ColumnName);
                 c.Byte((byte)(i + 1)); c.Byte((byte)table);
                 c.Byte((byte)((table == 0 ? 0x04 : 0) | (s.IsKey == true ? 0x08 : 0) | (renamed ? 0x20 : 0)));
                 if (renamed) c.BVarChar(s.BaseColumnName);
@@ -549,6 +622,14 @@ namespace SqlServer
             Byte(token); UShort(status); UShort(token == 0xFD ? 0xC1 : 0xE0); Long(count);
         }
 
+        // RETURNVALUE of an output parameter
+        public void ReturnValue(int ordinal, string name, object value)
+        {
+            var col = Column.ForValue(value);
+            Byte(0xAC); UShort(ordinal); BVarChar(name); Byte(0x01); Int(0); UShort(0x01);
+            col.WriteTypeInfo(this); col.WriteValue(this, value);
+        }
+
         public void EnvChange(byte type, string value, string old)
         {
             Byte(0xE3); UShort(3 + 2 * value.Length + 2 * old.Length); Byte(type); BVarChar(value); BVarChar(old);
@@ -596,6 +677,8 @@ namespace SqlServer
                 case 0x28: return new[] { type };
                 case 0xE7: case 0xEF: case 0xA7: case 0xAF: { int size = UShort(); Take(5); return new[] { type, size }; }
                 case 0xA5: case 0xAD: return new[] { type, UShort() };
+                case 0x63: case 0x23: { Int(); Take(5); return new[] { type, -1 }; }
+                case 0x22: Int(); return new[] { type, -1 };
                 case 0x30: return new[] { type, 1 };
                 case 0x34: return new[] { type, 2 };
                 case 0x38: return new[] { type, 4 };
@@ -629,6 +712,14 @@ namespace SqlServer
                 }
                 if (type == 0xA5 || type == 0xAD) return data;
                 return type == 0xE7 || type == 0xEF ? Encoding.Unicode.GetString(data) : Encoding.Latin1.GetString(data);
+            }
+            if (type == 0x63 || type == 0x23 || type == 0x22)
+            {
+                // text, ntext and image: a four-byte length, -1 for NULL
+                int n = Int();
+                if (n == -1) return null;
+                byte[] data = Take(n);
+                return type == 0x22 ? data : type == 0x63 ? Encoding.Unicode.GetString(data) : (object)Encoding.Latin1.GetString(data);
             }
             int len = fixedLen ? ti[1] : Byte();
             if (len == 0) return null;
