@@ -292,5 +292,111 @@ namespace BellaRen.Tests
             Save(OdbcForm("t-odbc-del" + explicitUpdate, "DSN=BellaRen;UID=bellaren", "allowdelete=true\nexplicitupdate=" + explicitUpdate) + "&ID=" + id, null, "AESQLDeleteButton");
             Assert.Equal(0L, Convert.ToInt64(Site.Db("SELECT COUNT(*) FROM Demo WHERE ID=" + id)));
         }
+
+        // the example's parameter file demo, as start deployed it, with other options
+        private static string DemoFile(string key, string options)
+        {
+            string demo = File.ReadAllText(Path.Combine(Site.Root, "\\Features\\BellaRen\\demo"));
+            Site.Template(key, System.Text.RegularExpressions.Regex.Replace(demo, "(?m)^options=.*$", "options=" + options));
+            return "?template=" + key;
+        }
+
+        [Fact]
+        public void ParameterFileConfiguresForm()
+        {
+            long id = NewRow("file");
+            string query = "?template=demo&ID=" + id;
+            string page = Site.Get(query);
+            Assert.Contains("<div class=aeformheader>Demo record " + id + "</div>", page);
+            Assert.Contains("<td class=aeformlabel valign=top><span", page);
+            Assert.Contains("value=\"Delete\"", page);
+            Assert.Contains("Settings from the parameter file demo", page);
+            Site.Post(query, page, "AESQLUpdateButton", new() { ["EvteVikTextbox1"] = "saved from file" });
+            Assert.Equal("saved from file", Site.Db("SELECT Title FROM Demo WHERE ID=" + id));
+        }
+
+        [Fact]
+        public void TileParametersOverrideFile()
+        {
+            string page = Site.Get("?template=demo&wp=1&ID=1&table=Demo&idcolumn=ID&columns=ID,Title,Category&lookupcolumns=Category%3D1:one|2:two&submit=Apply&delete=0&layout=0");
+            Assert.Contains("value=\"Apply\"", page);
+            Assert.DoesNotContain("value=\"Delete\"", page);
+            Assert.DoesNotContain("EvteVikTextbox2", page);
+            Assert.Contains("Title:</span>&nbsp;</span><br/>", page);
+            Assert.Contains("<option value=\"1\">one</option>", page);
+            Assert.Contains("Evaluation Version", page);
+            Assert.DoesNotContain("value=\"Save record\"", Site.Get("?template=demo&wp=1&ID=1&readonly=1"));
+        }
+
+        [Fact]
+        public void DialogCancelAndCloseAnswerWithCloseScript()
+        {
+            string query = "?template=demo&ID=1&IsDlg=1";
+            string page = Site.Get(query);
+            Assert.Contains("#s4-ribbonrow", page);
+            Assert.Contains("Evaluation Version", page);
+            Assert.StartsWith("<script type='text/javascript'>window.frameElement.commitPopup();</script>", Site.Text(Site.Post(query, page, "AESQLCancelButton")));
+            Assert.StartsWith("<script type='text/javascript'>window.frameElement.commitPopup();</script>", Site.Text(Site.Post(query, page, "AESQLCloseButton")));
+        }
+
+        [Fact]
+        public void DialogClosesAfterSaveAndDelete()
+        {
+            long id = NewRow("dialog");
+            string query = "?template=demo&IsDlg=1&ID=" + id;
+            Assert.StartsWith("<script type='text/javascript'>window.frameElement.commitPopup(1);</script>", Site.Text(Save(query, new() { ["EvteVikTextbox1"] = "dialog saved" })));
+            Assert.Equal("dialog saved", Site.Db("SELECT Title FROM Demo WHERE ID=" + id));
+            Assert.StartsWith("<script type='text/javascript'>window.frameElement.commitPopup(1);</script>", Site.Text(Save(query, null, "AESQLDeleteButton")));
+            Assert.Equal(0L, Convert.ToInt64(Site.Db("SELECT COUNT(*) FROM Demo WHERE ID=" + id)));
+        }
+
+        [Fact]
+        public void DialogRefreshesPageOrShowsCompletionMessage()
+        {
+            long id = NewRow("refresh");
+            string query = DemoFile("t-refresh", "refreshpage=1|closedialog=0|closebutton=Close") + "&IsDlg=1&ID=" + id;
+            var response = Save(query, new() { ["EvteVikTextbox1"] = "refreshed" });
+            Assert.Equal(HttpStatusCode.Found, response.StatusCode);
+            Assert.EndsWith(query + "&aeupdated=1", response.Headers.Location.ToString());
+            Assert.StartsWith("<script type='text/javascript'>window.frameElement.commitPopup(1);</script>", Site.Text(Save(query + "&aeupdated=1", null, "AESQLCloseButton")));
+            string message = Site.Text(Save(DemoFile("t-message", "closedialog=0|completionmessage=<p>All done</p>") + "&IsDlg=1&ID=" + id, new()));
+            Assert.Contains("<p>All done</p>", message);
+        }
+
+        [Fact]
+        public void SpfxFrameFitsAndReturnsToSource()
+        {
+            long id = Convert.ToInt64(Site.Db("INSERT INTO Demo (Title, Quantity, Country, City) VALUES ('spfx', 1, 'France', 'Paris'); SELECT LAST_INSERT_ID()"));
+            string query = "?ID=" + id + "&ifr=F1&key=MyWebpart&Source=/back";
+            Assert.Contains("window.parent.document.getElementById('AEIF_F1').height", Site.Get(query));
+            Assert.StartsWith("<script type='text/javascript'>window.location.href='/back';</script>", Site.Text(Save(query, new() { ["EvteVikTextbox1"] = "from spfx" })));
+            Assert.Equal("from spfx", Site.Db("SELECT Title FROM Demo WHERE ID=" + id));
+        }
+
+        [Fact]
+        public void ListUpdateAfterSave()
+        {
+            long id = NewRow("list");
+            string query = DemoFile("t-list", "updatelist=;Tasks;7;Title=Title;Who={uid};Name={user};When={now}|listauthor=Author|listeditor=Editor|trace=1") + "&ID=" + id;
+            string text = Site.Text(Save(query, new() { ["EvteVikTextbox1"] = "listed" }));
+            Assert.Contains("<br>- Title=listed", text);
+            Assert.Contains("<br>- Who=i:0#.w|contoso\\demo", text);
+            Assert.Contains("<br>- Name=i:0#.w|contoso\\demo", text);
+            Assert.Contains("<br>- When=" + DateTime.Now.ToString("M/d/yyyy"), text);
+            Assert.DoesNotContain("Author Error", text);
+        }
+
+        [Fact]
+        public void TraceOptionsAndLogFile()
+        {
+            string full = Site.Get(DemoFile("t-trace2", "trace=2|log=1") + "&ID=1");
+            Assert.Contains("<li><b>Title</b> (System.String; maxlen=100)=First record|", full);
+            Assert.Contains("<br>Conn=Data Source=127.0.0.1,", full);
+            Assert.Contains("Password=***", full);
+            Assert.Contains("<li><b>Title</b> (System.String; maxlen=100)=|", Site.Get(DemoFile("t-trace1", "trace=1") + "&ID=1"));
+            Site.Template("t-submit", File.ReadAllText(Path.Combine(Site.Root, "\\Features\\BellaRen\\demo")).Replace("submitbutton=Save record", "submitbutton=Save/trace"));
+            Assert.Contains("TRACE", Site.Get("?template=t-submit&ID=1"));
+            Assert.Contains("CreateChildControls", File.ReadAllText(Path.Combine(Site.Root, "\\_layouts\\aelog.txt")));
+        }
     }
 }
