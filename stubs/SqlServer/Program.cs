@@ -207,6 +207,7 @@ namespace SqlServer
         private static readonly string[] ProcIds = { "", "sp_cursor", "sp_cursoropen", "sp_cursorprepare", "sp_cursorexecute", "sp_cursorprepexec",
             "sp_cursorunprepare", "sp_cursorfetch", "sp_cursoroption", "sp_cursorclose", "sp_executesql", "sp_prepare", "sp_execute", "sp_prepexec", "sp_prepexecrpc", "sp_unprepare" };
         private readonly Dictionary<int, string[]> prepared = new Dictionary<int, string[]>();
+        private int lastHandle;
 
         private void Rpc(byte[] m, TokenWriter w)
         {
@@ -222,7 +223,8 @@ namespace SqlServer
                 p.Value = r.Value(r.TypeInfo());
                 prms.Add(p);
             }
-            switch (name.ToLowerInvariant())
+            string proc = name.ToLowerInvariant();
+            switch (proc)
             {
                 case "sp_executesql":
                     Batch((string)prms[0].Value, Named(prms.Count > 1 ? prms[1] : null, prms.Skip(2)), w, true);
@@ -230,9 +232,9 @@ namespace SqlServer
                 case "sp_prepare":
                 case "sp_prepexec":
                     // a prepared statement: its handle comes back as the first (output) parameter
-                    int handle = prepared.Count + 1;
+                    int handle = ++lastHandle;
                     prepared[handle] = new[] { (string)prms[1].Value, (string)prms[2].Value };
-                    if (name.Equals("sp_prepexec", StringComparison.OrdinalIgnoreCase))
+                    if (proc == "sp_prepexec")
                     {
                         Batch(prepared[handle][1], Named(prms[1], prms.Skip(3)), w, true);
                     }
@@ -243,7 +245,7 @@ namespace SqlServer
                         // for it (SQL_SOPT_SS_NOBROWSETABLE) to build its commands, FreeTDS does not pass that on, and FreeTDS
                         // keeps a base column name only where COLINFO spells it out.
                         fmtOnly = browse = baseNames = true;
-                        Batch(prepared[handle][1], Named(prms[1], Regex.Matches(prepared[handle][0] ?? "", @"@\w+").Select(n => new RpcParam())), w, true);
+                        Batch(prepared[handle][1], Regex.Matches(prepared[handle][0] ?? "", @"@\w+").Select(n => new RpcParam { Name = n.Value }).ToList(), w, true);
                         fmtOnly = browse = baseNames = false;
                     }
                     ProcEnd(w, p => p.ReturnValue(0, prms[0].Name, handle));
@@ -257,7 +259,7 @@ namespace SqlServer
                     break;
                 case "sp_pkeys":
                 case "sp_special_columns":
-                    Catalog(name.ToLowerInvariant(), prms, w);
+                    Catalog(proc, prms, w);
                     break;
                 default:
                     Procedure(name, prms, w);
