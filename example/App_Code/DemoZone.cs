@@ -22,6 +22,7 @@ namespace Example
 
         protected override void Render(HtmlTextWriter writer)
         {
+            ScriptManager manager = ScriptManager.GetCurrent(Page);
             foreach (Control control in Controls)
             {
                 WebPart part = control as WebPart;
@@ -31,7 +32,6 @@ namespace Example
                     continue;
                 }
                 RenderPart(writer, part);
-                ScriptManager manager = ScriptManager.GetCurrent(Page);
                 if (manager != null && manager.IsInAsyncPostBack)
                 {
                     // Mono's Part hides Control.Controls with an empty collection of its own
