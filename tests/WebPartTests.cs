@@ -293,11 +293,11 @@ namespace BellaRen.Tests
             Assert.Equal(0L, Convert.ToInt64(Site.Db("SELECT COUNT(*) FROM Demo WHERE ID=" + id)));
         }
 
-        // the example's parameter file demo, as start deployed it, with other options
-        private static string DemoFile(string key, string options)
+        // the example's parameter file demo, as start deployed it, with one line changed
+        private static string DemoFile(string key, string line)
         {
             string demo = File.ReadAllText(Path.Combine(Site.Root, "\\Features\\BellaRen\\demo"));
-            Site.Template(key, System.Text.RegularExpressions.Regex.Replace(demo, "(?m)^options=.*$", "options=" + options));
+            Site.Template(key, Regex.Replace(demo, "(?m)^" + line.Substring(0, line.IndexOf('=') + 1) + ".*$", line));
             return "?template=" + key;
         }
 
@@ -354,12 +354,12 @@ namespace BellaRen.Tests
         public void DialogRefreshesPageOrShowsCompletionMessage()
         {
             long id = NewRow("refresh");
-            string query = DemoFile("t-refresh", "refreshpage=1|closedialog=0|closebutton=Close") + "&IsDlg=1&ID=" + id;
+            string query = DemoFile("t-refresh", "options=refreshpage=1|closedialog=0|closebutton=Close") + "&IsDlg=1&ID=" + id;
             var response = Save(query, new() { ["EvteVikTextbox1"] = "refreshed" });
             Assert.Equal(HttpStatusCode.Found, response.StatusCode);
             Assert.EndsWith(query + "&aeupdated=1", response.Headers.Location.ToString());
             Assert.StartsWith("<script type='text/javascript'>window.frameElement.commitPopup(1);</script>", Site.Text(Save(query + "&aeupdated=1", null, "AESQLCloseButton")));
-            string message = Site.Text(Save(DemoFile("t-message", "closedialog=0|completionmessage=<p>All done</p>") + "&IsDlg=1&ID=" + id, new()));
+            string message = Site.Text(Save(DemoFile("t-message", "options=closedialog=0|completionmessage=<p>All done</p>") + "&IsDlg=1&ID=" + id, new()));
             Assert.Contains("<p>All done</p>", message);
         }
 
@@ -377,7 +377,7 @@ namespace BellaRen.Tests
         public void ListUpdateAfterSave()
         {
             long id = NewRow("list");
-            string query = DemoFile("t-list", "updatelist=;Tasks;7;Title=Title;Who={uid};Name={user};When={now}|listauthor=Author|listeditor=Editor|trace=1") + "&ID=" + id;
+            string query = DemoFile("t-list", "options=updatelist=;Tasks;7;Title=Title;Who={uid};Name={user};When={now}|listauthor=Author|listeditor=Editor|trace=1") + "&ID=" + id;
             string text = Site.Text(Save(query, new() { ["EvteVikTextbox1"] = "listed" }));
             Assert.Contains("<br>- Title=listed", text);
             Assert.Contains("<br>- Who=i:0#.w|contoso\\demo", text);
@@ -389,13 +389,12 @@ namespace BellaRen.Tests
         [Fact]
         public void TraceOptionsAndLogFile()
         {
-            string full = Site.Get(DemoFile("t-trace2", "trace=2|log=1") + "&ID=1");
+            string full = Site.Get(DemoFile("t-trace2", "options=trace=2|log=1") + "&ID=1");
             Assert.Contains("<li><b>Title</b> (System.String; maxlen=100)=First record|", full);
             Assert.Contains("<br>Conn=Data Source=127.0.0.1,", full);
             Assert.Contains("Password=***", full);
-            Assert.Contains("<li><b>Title</b> (System.String; maxlen=100)=|", Site.Get(DemoFile("t-trace1", "trace=1") + "&ID=1"));
-            Site.Template("t-submit", File.ReadAllText(Path.Combine(Site.Root, "\\Features\\BellaRen\\demo")).Replace("submitbutton=Save record", "submitbutton=Save/trace"));
-            Assert.Contains("TRACE", Site.Get("?template=t-submit&ID=1"));
+            Assert.Contains("<li><b>Title</b> (System.String; maxlen=100)=|", Site.Get(DemoFile("t-trace1", "options=trace=1") + "&ID=1"));
+            Assert.Contains("TRACE", Site.Get(DemoFile("t-submit", "submitbutton=Save/trace") + "&ID=1"));
             Assert.Contains("CreateChildControls", File.ReadAllText(Path.Combine(Site.Root, "\\_layouts\\aelog.txt")));
         }
     }
