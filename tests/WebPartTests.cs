@@ -75,6 +75,8 @@ namespace BellaRen.Tests
             Assert.Contains("value=\"09:30\"", page);
             Assert.Contains("<option selected=\"selected\" value=\"2\">Software</option>", page);
             Assert.Contains("AESETabClick(\"Place\")", page);
+            Assert.Contains("<tbody id=aeftMain class=aeformtabMain >", page);
+            Assert.Contains("<tbody id=aeftPlace class=aeformtabPlace ' style='display:none'>", page);
             Assert.Contains("<hr style='border:0;background:silver;height:1px'>", page);
             Assert.Contains("value=\"contoso\\admin\" size=\"30\" maxlength=\"100\" readonly=\"ReadOnly\"", page);
             Assert.Contains("Demo form footer", page);

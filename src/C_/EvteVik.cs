@@ -2500,7 +2500,7 @@ namespace BellaRen
                                     if (hasTabs && fsc[colNbr]!=curTab)
                                     {
                                         string dsp="";
-                                        if(colNbr>0) dsp="' style='display:none'";
+                                        if(fsc[colNbr]!=Sections[0].ToString()) dsp="' style='display:none'";
                                         Controls.Add(new LiteralControl("<tbody id=aeft"+fsc[colNbr]+" class=aeformtab"+fsc[colNbr]+" "+dsp+">"));
                                     }
                                     if (trace)
