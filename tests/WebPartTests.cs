@@ -295,6 +295,27 @@ namespace BellaRen.Tests
             Assert.Equal(0L, Convert.ToInt64(Site.Db("SELECT COUNT(*) FROM Demo WHERE ID=" + id)));
         }
 
+        // OLE DB: a SQL Server provider's string, which the OLE DB stand-in hands to ODBC and FreeTDS; a save is always explicit,
+        // and binds every number as an integer (a price with decimals fails to convert, as with a real provider)
+        [Fact]
+        public void OleDbShowsSavesAddsAndDeletesRecord()
+        {
+            string ole = "Provider=SQLOLEDB;" + Sql + ";Password={pwd}";
+            long id = NewRow("oledb");
+            string query = OdbcForm("t-oledb", ole, "explicitupdate=true") + "&ID=" + id;
+            Assert.Contains("value=\"oledb\"", Site.Get(query));
+            Save(query, new() { ["EvteVikTextbox1"] = "saved over oledb", ["EvteVikTextbox3"] = "7", ["EvteVikTextbox4"] = "3", ["EvteVikDatePicker6Date"] = "5/6/2026" });
+            Assert.Equal("saved over oledb", Site.Db("SELECT Title FROM Demo WHERE ID=" + id));
+            Assert.Equal(7, Convert.ToInt32(Site.Db("SELECT Quantity FROM Demo WHERE ID=" + id)));
+            Assert.Equal(new DateTime(2026, 5, 6), Site.Db("SELECT DueDate FROM Demo WHERE ID=" + id));
+
+            string title = "oledb " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Save(OdbcForm("t-oledb-add", ole) + "&addNew=1", new() { ["EvteVikTextbox1"] = title, ["EvteVikTextbox3"] = "4" });
+            long added = Convert.ToInt64(Site.Db("SELECT ID FROM Demo WHERE Title='" + title + "' AND Quantity=4"));
+            Save(OdbcForm("t-oledb-del", ole, "allowdelete=true") + "&ID=" + added, null, "AESQLDeleteButton");
+            Assert.Equal(0L, Convert.ToInt64(Site.Db("SELECT COUNT(*) FROM Demo WHERE ID=" + added)));
+        }
+
         // the example's parameter file demo, as start deployed it, with one line changed
         private static string DemoFile(string key, string line)
         {
