@@ -29,7 +29,7 @@ namespace System.Data.OleDb
             string odbc = "Driver={FreeTDS};Server=" + dataSource[0].Trim();
             if (dataSource.Length > 1) odbc += ";Port=" + dataSource[1].Trim();
             odbc += ";Database=" + Take(ole, "Initial Catalog") + ";UID=" + Take(ole, "User ID") + ";PWD=" + Take(ole, "Password");
-            Take(ole, "Provider");
+            ole.Remove("Provider");
             foreach (string key in ole.Keys)
             {
                 odbc += ";" + key + "=" + ole[key];
