@@ -50,6 +50,20 @@ namespace BellaRen.Tests
             return Text(http.SendAsync(request).Result);
         }
 
+        // the page as a visitor with no rights on the site (the sign-in stand-in's header), posted back with the button if one is given
+        public static string Visitor(string query, string button = null)
+        {
+            var get = new HttpRequestMessage(HttpMethod.Get, Url + query);
+            get.Headers.Add("X-Demo-Visitor", "1");
+            string page = Text(http.SendAsync(get).Result);
+            if (button == null) return page;
+            var fields = Fields(page);
+            fields[Name(page, button)] = "x";
+            var post = new HttpRequestMessage(HttpMethod.Post, Url + query) { Content = new FormUrlEncodedContent(fields) };
+            post.Headers.Add("X-Demo-Visitor", "1");
+            return Text(http.SendAsync(post).Result);
+        }
+
         public static string Text(HttpResponseMessage response)
         {
             return response.Content.ReadAsStringAsync().Result;

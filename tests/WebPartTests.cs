@@ -50,6 +50,8 @@ namespace BellaRen.Tests
             Assert.Contains("<li>Version=1.2.11", page);
             Assert.Contains("Password=***", page);
             Assert.DoesNotContain("demopass", page);
+            Assert.Contains("<br>-password=***", Site.Get("?template=demo&ID=1&AEtrace=1"));
+            Assert.DoesNotContain("TRACE", Site.Visitor("?ID=1&AEtrace=1"));
         }
 
         [Fact]
@@ -90,6 +92,8 @@ namespace BellaRen.Tests
             string page = Site.Get("?template=t-header&ID=1");
             Assert.Contains("<div class=aeformheader>Mail first@contoso.example</div>", page);
             Assert.Matches("Title:</span>&nbsp;</span><br/><input ", page);
+            Site.Template("t-header2", "connectionstring=" + Sql + ";Password={pwd}\npassword=demopass\ndatabasetable=Demo\nidcolumn=ID\nformfields=ID,Title\nheadertext=Record {ID} of [team]\n");
+            Assert.Contains("<div class=aeformheader>Record 1 of R&amp;D &lt;north&gt;</div>", Site.Get("?template=t-header2&ID=1&team=R%26D%20%3Cnorth%3E"));
         }
 
         [Fact]
@@ -193,6 +197,9 @@ namespace BellaRen.Tests
             Assert.DoesNotContain(">Hardware</option>", page);
             Assert.Contains("<option value=\"3\">Service</option>", page);
             Assert.Contains("<option value=\"a@contoso.example\">A</option>", page);
+            page = Site.Get(Form("t-lookupfail", "lookupcolumns=Email=SELECT Mail, Mail FROM Missing;Category=SELECT Name, ID FROM Categories") + "&ID=1");
+            Assert.Contains("Combo DataBind Error: Invalid object name 'Missing'.", page);
+            Assert.Contains("<option selected=\"selected\" value=\"2\">Software</option>", page);
         }
 
         private static string StoredProcedureForm(long id)
@@ -230,6 +237,7 @@ namespace BellaRen.Tests
             Assert.Contains("readonly=\"ReadOnly\"", page);
             Assert.DoesNotContain("AESQLUpdateButton", page);
             Assert.DoesNotContain("AESQLDeleteButton", page);
+            Assert.Contains("readonly=\"ReadOnly\"", Site.Get(Form("t-roauto", "readonly=true\noptions=autosubmit=1") + "&ID=1"));
         }
 
         [Fact]
@@ -349,6 +357,11 @@ namespace BellaRen.Tests
             Assert.Contains("<option value=\"1\">one</option>", page);
             Assert.Contains("Evaluation Version", page);
             Assert.DoesNotContain("value=\"Save record\"", Site.Get("?template=demo&wp=1&ID=1&readonly=1"));
+            Assert.Contains("Demo record 1</div>", Site.Get("?template=demo&wp=1&ID=1&table=Demo%20Archive&idcolumn=Record%20No"));
+            Assert.Contains("Invalid column name: Due Date", Site.Get("?template=demo&wp=1&ID=1&columns=ID,Title,Due%20Date"));
+            Assert.DoesNotContain(">France</option>", Site.Get("?template=demo&wp=1&ID=1&lookupcolumns=Category%3DSELECT%20Name,%20Name%20FROM%20Countries"));
+            Assert.Contains("Demo record 1</div>", Site.Get("?template=demo&wp=1&ID=1&connection=Data%20Source%3D127.0.0.1,1%3BUser%20ID%3Dother"));
+            Assert.Contains("Demo record 1</div>", Site.Get("?template=demo&wp=1&ID=1&connection=%5Bdemo%5D"));
         }
 
         [Fact]
@@ -360,6 +373,9 @@ namespace BellaRen.Tests
             Assert.Contains("Evaluation Version", page);
             Assert.StartsWith("<script type='text/javascript'>window.frameElement.commitPopup();</script>", Site.Text(Site.Post(query, page, "AESQLCancelButton")));
             Assert.StartsWith("<script type='text/javascript'>window.frameElement.commitPopup();</script>", Site.Text(Site.Post(query, page, "AESQLCloseButton")));
+            NewRow("O''Brien");
+            page = Site.Get(Form("t-extra", "idcolumn=Title\noptions=extrabutton=Notes:/Default.aspx?Title={recid}") + "&Title=O%27Brien");
+            Assert.Contains("showModalDialog({url:'/Default.aspx?Title=O%27Brien', title:'Notes'", page);
         }
 
         [Fact]
@@ -394,6 +410,9 @@ namespace BellaRen.Tests
             Assert.Contains("window.parent.document.getElementById('AEIF_F1').height", Site.Get(query));
             Assert.StartsWith("<script type='text/javascript'>window.location.href='/back';</script>", Site.Text(Save(query, new() { ["EvteVikTextbox1"] = "from spfx" })));
             Assert.Equal("from spfx", Site.Db("SELECT Title FROM Demo WHERE ID=" + id));
+            Assert.Contains("getElementById('AEIF_F\\u00271')", Site.Get("?ID=1&ifr=F%271"));
+            Assert.StartsWith("<script type='text/javascript'>window.location.href='/sites/O\\u0027Brien';</script>", Site.Text(Save("?ID=" + id + "&key=MyWebpart&Source=/sites/O%27Brien", new())));
+            Assert.StartsWith("<script type='text/javascript'>window.location.href='';</script>", Site.Text(Save("?ID=" + id + "&key=MyWebpart&Source=http://elsewhere.example/", new())));
         }
 
         [Fact]
@@ -407,6 +426,9 @@ namespace BellaRen.Tests
             Assert.Contains("<br>- Name=i:0#.w|contoso\\demo", text);
             Assert.Contains("<br>- When=" + DateTime.Now.ToString("M/d/yyyy"), text);
             Assert.DoesNotContain("Author Error", text);
+            query = DemoFile("t-listitem", "options=updatelist=;Tasks;{id};Title=Title|trace=1") + "&ID=" + id + "&item=8";
+            Assert.Contains("<br>- Title=listed", Site.Text(Save(query, new())));
+            Assert.Contains("SQL Update Error: UpdateList: no rights on item 8", Site.Visitor(query, "AESQLUpdateButton"));
         }
 
         [Fact]

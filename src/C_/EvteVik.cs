@@ -476,6 +476,21 @@ namespace BellaRen
 
         #endregion
 
+        // a table or column name that can go into the SQL as it is
+        private static bool IsPlainName(string name)
+        {
+            return name != null && System.Text.RegularExpressions.Regex.IsMatch(name, @"^[\w.\[\]]+$");
+        }
+
+        // the Source page to go back to, as a script string: a page on this site's host only, else none
+        private static string BackSource()
+        {
+            string source = HttpContext.Current.Request.QueryString["Source"];
+            Uri back;
+            if (source == null || !Uri.TryCreate(HttpContext.Current.Request.Url, source, out back) || !back.Scheme.StartsWith("http") || back.Host != HttpContext.Current.Request.Url.Host) return "";
+            return HttpUtility.JavaScriptStringEncode(source);
+        }
+
         // hide the connection password in trace output
         private string HidePassword(string text)
         {
@@ -1140,6 +1155,10 @@ namespace BellaRen
                         {
                             odbConnection.Close();
                         }
+                        else if (providerType == "odbc")
+                        {
+                            odConnection.Close();
+                        }
                     }
                 }
                 else
@@ -1179,6 +1198,8 @@ namespace BellaRen
                             string id = updateParms[2];
                             if (id == "{id}") id = HttpContext.Current.Request.QueryString["item"];
                             SPListItem lsti = list.GetItemById(int.Parse(id));
+                            // an item chosen in the querystring is only updated with the user's own rights on it
+                            if (updateParms[2] == "{id}" && !lsti.DoesUserHavePermissions(SPContext.Current.Web.CurrentUser, SPBasePermissions.EditListItems)) throw new UnauthorizedAccessException("UpdateList: no rights on item " + id);
                             for (int i = 3; i < updateParms.Length; i++)
                             {
                                 int p = updateParms[i].IndexOf("=");
@@ -1246,7 +1267,7 @@ namespace BellaRen
                 HttpContext context = HttpContext.Current;
                 if (spfx)
                 {
-                    string source = HttpContext.Current.Request.QueryString["Source"];
+                    string source = BackSource();
                     context.Response.Write("<script type='text/javascript'>window.location.href='" + source + "';</script>");
                 }
                 else if (isDlg && !trace && closeDialog && returnCode==0)
@@ -1257,9 +1278,9 @@ namespace BellaRen
                 }
                 else if (returnCode == 1)
                 {
-                    string redirUrl = SPContext.Current.Web.Url + HttpContext.Current.Request.Url.PathAndQuery;                                        
+                    string redirUrl = new Uri(new Uri(SPContext.Current.Web.Url), HttpContext.Current.Request.Url.PathAndQuery).AbsoluteUri;   // the web's host, the request's path
                     if (embeddedEdit || embeddedMess) redirUrl = HttpContext.Current.Request.Url.AbsoluteUri;
-                    lit += "<div style='padding:20px' class=aeformmessage>" + spReturnMessage + "<p style='text-align:right'><button class='UserButton aebutton' type='button' onclick='window.location.href=\"" + redirUrl + "\"'>Retry</button></p></div>";
+                    lit += "<div style='padding:20px' class=aeformmessage>" + spReturnMessage + "<p style='text-align:right'><button class='UserButton aebutton' type='button' onclick='window.location.href=\"" + HttpUtility.JavaScriptStringEncode(redirUrl) + "\"'>Retry</button></p></div>";
                 }
                 else if (returnCode == 2)
                 {
@@ -1371,6 +1392,10 @@ namespace BellaRen
                         {
                             odbConnection.Close();
                         }
+                        else if (providerType == "odbc")
+                        {
+                            odConnection.Close();
+                        }
                     }
                 }
                 else
@@ -1421,7 +1446,7 @@ namespace BellaRen
                 HttpContext context = HttpContext.Current;
                 if (spfx)
                 {
-                    string source = HttpContext.Current.Request.QueryString["Source"];
+                    string source = BackSource();
                     context.Response.Write("<script type='text/javascript'>window.location.href='" + source + "';</script>");
                 }
                 else if (isDlg && !trace && closeDialog)
@@ -1442,7 +1467,7 @@ namespace BellaRen
         {
             if (spfx)
             {
-                string source = HttpContext.Current.Request.QueryString["Source"];
+                string source = BackSource();
                 HttpContext.Current.Response.Write("<script type='text/javascript'>window.location.href='" + source + "';</script>");
                 return;
             }
@@ -1507,7 +1532,7 @@ namespace BellaRen
                 SqlConnection conn = new SqlConnection(sc); 
                 conn.Open();
                 DataSet myDataSet=new DataSet();
-                string sqlChild=cascadeSQL.Replace("{v}",drop[cascadeParent].SelectedValue);
+                string sqlChild=cascadeSQL.Replace("{v}",drop[cascadeParent].SelectedValue.Replace("'", "''"));
                 if(trace)
                 {
                     panelTrace.Text+="<br>"+sqlChild + "<br>";
@@ -1557,7 +1582,7 @@ namespace BellaRen
             isDisabled=Page.Request.QueryString["AEdisabled"]=="1" || Title.EndsWith("/disabled");
             if (isDisabled) return;
 
-            if (HttpContext.Current.Request.QueryString["AEtrace"] == "1") trace = true;
+            if (HttpContext.Current.Request.QueryString["AEtrace"] == "1" && SPContext.Current.Web.DoesUserHavePermissions(SPBasePermissions.AddAndCustomizePages)) trace = true;   // only for who may edit the page
             dmp += "<li><b>CreateChildControls</b>";
 
             // embedded in a SharePoint Framework iframe?
@@ -1585,6 +1610,7 @@ namespace BellaRen
             string license = _LicenseKey;  // license key
 
             isTile = HttpContext.Current.Request.QueryString["wp"] != null;
+            bool tileColumns = false;
 
             // overwrite any properties with arguments passed in the querystring (and 'template' key
             string key = HttpContext.Current.Request.QueryString["template"];          
@@ -1598,7 +1624,7 @@ namespace BellaRen
                 int p = ROOTPath.LastIndexOf("\\");
                 string fullTemplatePath = ROOTPath.Substring(0, p) + "\\Features\\BellaRen\\" + key + "";
                 dmp += "<li>Parameter File=" + fullTemplatePath;
-                if (File.Exists(fullTemplatePath))
+                if (key.IndexOfAny(new char[] { '/', '\\' }) < 0 && File.Exists(fullTemplatePath))   // a key is a file name in the folder
                 {
                     dmp += "<br>opening Parameter File..";
                     try
@@ -1612,7 +1638,7 @@ namespace BellaRen
                             {
                                 string parm = fileLine.Substring(0, p);
                                 fileLine = fileLine.Substring(p + 1);
-                                dmp += "<br>-" + parm + "=" + fileLine;
+                                dmp += "<br>-" + parm + "=" + (parm.ToLower() == "password" ? "***" : fileLine);
                                 switch (parm.ToLower())
                                 {
                                     case "connectionstring":
@@ -1685,18 +1711,19 @@ namespace BellaRen
                 }
                 else
                 {
-                    lit += "<br>Parameter File not found: " + fullTemplatePath;
+                    lit += "<br>Parameter File not found: " + HttpUtility.HtmlEncode(fullTemplatePath);
                     return;
                 }
 
-                // tile parameters from the querystring
+                // tile parameters from the querystring (table, id column and column names go into the SQL: plain names only;
+                // a connection only by its name in the site's connection strings; lookups only as text lists)
                 if (isTile)
                 {
-                    if (HttpContext.Current.Request.QueryString["table"] != null)
+                    if (IsPlainName(HttpContext.Current.Request.QueryString["table"]))
                     {
                         dbTable = HttpContext.Current.Request.QueryString["table"];
                     }
-                    if (HttpContext.Current.Request.QueryString["connection"] != null)
+                    if (HttpContext.Current.Request.QueryString["connection"] != null && HttpContext.Current.Request.QueryString["connection"].StartsWith("[") && HttpContext.Current.Request.QueryString["connection"].EndsWith("]"))
                     {
                         StrConnection = HttpContext.Current.Request.QueryString["connection"];
                     }
@@ -1707,12 +1734,13 @@ namespace BellaRen
                     if (HttpContext.Current.Request.QueryString["columns"] != null)
                     {
                         fCol = HttpContext.Current.Request.QueryString["columns"];
+                        tileColumns = true;
                     }
-                    if (HttpContext.Current.Request.QueryString["idcolumn"] != null)
+                    if (IsPlainName(HttpContext.Current.Request.QueryString["idcolumn"]))
                     {
                         idColumn = HttpContext.Current.Request.QueryString["idcolumn"];
                     }
-                    if (HttpContext.Current.Request.QueryString["lookupcolumns"] != null)
+                    if (HttpContext.Current.Request.QueryString["lookupcolumns"] != null && !System.Text.RegularExpressions.Regex.IsMatch(HttpContext.Current.Request.QueryString["lookupcolumns"], @"(^|;)[^;=]*=(select |\$)", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                     {
                         lCol = HttpContext.Current.Request.QueryString["lookupcolumns"];
                     }
@@ -2306,6 +2334,11 @@ namespace BellaRen
                             qry += fields[i];
                             columnNames[i] = fields[i];
                         }
+                        if (tileColumns && !IsPlainName(columnNames[i]))
+                        {
+                            lit += "<br>Invalid column name: " + HttpUtility.HtmlEncode(columnNames[i]);
+                            return;
+                        }
                     }
                     qry = "SELECT TOP 1 " + qry + " FROM " + dbTable;
                     if (mode == 1)
@@ -2475,7 +2508,7 @@ namespace BellaRen
                                         // replace passed querystring column names
                                         foreach (string qcol in HttpContext.Current.Request.QueryString)
                                         {
-                                            headerText = headerText.Replace("[" + qcol + "]", HttpContext.Current.Request.QueryString[qcol].ToString());
+                                            headerText = headerText.Replace("[" + qcol + "]", HttpUtility.HtmlEncode(HttpContext.Current.Request.QueryString[qcol].ToString()));
                                         }
                                     }
 
@@ -2912,6 +2945,7 @@ namespace BellaRen
                                                 }
                                                 catch (Exception exc)
                                                 {
+                                                    if (myDbConn != null) myDbConn.Close();   // the next lookup opens it again
                                                     if (showAllErrors) lit += "<br>Combo DataBind Error: " + exc.Message;
                                                     if (trace) dmp += "<li>Combo DataBind Error: " + exc.StackTrace;
                                                     lookupError = true;
@@ -3539,7 +3573,7 @@ namespace BellaRen
                                     if(eqp>0)
                                     {
                                         extraParm=extraText.Substring(eqp+1);
-                                        extraParm=extraParm.Replace("{recid}",recID);   // 1.1.13
+                                        extraParm=extraParm.Replace("{recid}",Uri.EscapeDataString(recID ?? ""));   // 1.1.13
                                         extraText=extraText.Substring(0,eqp);
                                     }                               
                                     this.Controls.Add(new LiteralControl("&nbsp;&nbsp;"));
@@ -3730,7 +3764,7 @@ namespace BellaRen
                 writer.Write("<style>" + cssStyle + "</style>");
 
             // Setting autosubmit button click
-            if (autoSubmit)
+            if (autoSubmit && btnUpdateRecord != null)   // no update button: read-only, hidden or mode 0
             {
                 javaScript += "document.getElementById('" + btnUpdateRecord.ClientID + "').click();\n";
             }            
@@ -3779,7 +3813,7 @@ namespace BellaRen
             // catch dialog boolean results (e.g. ServiceNow support)
             string aeOnClose="function AESERefreshCallback(dialogResult, returnValue) {\n";
                 if(trace) aeOnClose+="alert(dialogResult + '|' + returnValue);";
-                aeOnClose+="  if (dialogResult == 1 && returnValue != 0) location.href = '" + HttpContext.Current.Request.Url.PathAndQuery + "';\n";
+                aeOnClose+="  if (dialogResult == 1 && returnValue != 0) location.href = '" + HttpUtility.JavaScriptStringEncode(HttpContext.Current.Request.Url.PathAndQuery) + "';\n";
             aeOnClose+="};\n";
             javaScript+=aeOnClose;
 
@@ -3849,13 +3883,13 @@ namespace BellaRen
             if (isSPFx) {
                 string ifr=System.Web.HttpContext.Current.Request.QueryString["ifr"];
                 string fitScript = "<script type=\"text/javascript\">\n";
-                fitScript+="window.onload=function() {window.parent.document.getElementById('AEIF_"+ifr+"').height=document.getElementById('" + this.ClientID + "').scrollHeight + 10};\n";
+                fitScript+="window.onload=function() {window.parent.document.getElementById('AEIF_"+HttpUtility.JavaScriptStringEncode(ifr)+"').height=document.getElementById('" + this.ClientID + "').scrollHeight + 10};\n";
                 fitScript+="</script>\n";
                 writer.Write(fitScript);
             }                
 
             // Debug Output
-            if (trace || System.Web.HttpContext.Current.Request.QueryString["AEtrace"]=="1")
+            if (trace)
             {
                 writer.Write("<ul style='font:8pt Consolas;color:black;background-color:#ffffcc;padding-left:1.5em'>TRACE<br>" + dmp + "</ul>");
             }

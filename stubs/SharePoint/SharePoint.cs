@@ -86,9 +86,16 @@ namespace Microsoft.SharePoint
                         id = userIds.Count + 1;
                         userIds[name] = id;
                     }
-                    return new SPUser(id, name);
+                    return new SPUser(id, name, user.IsInRole("Owners"));
                 }
             }
+        }
+
+        // rights: the stand-in grants every permission to the site's owners (the sign-in's role Owners) and none to others
+        public bool DoesUserHavePermissions(SPBasePermissions permissions)
+        {
+            SPUser user = CurrentUser;
+            return user != null && user.IsSiteAdmin;
         }
 
         public SPListCollection Lists
@@ -153,6 +160,13 @@ namespace Microsoft.SharePoint
         }
     }
 
+    // the permissions the web part asks for
+    public enum SPBasePermissions
+    {
+        EditListItems,
+        AddAndCustomizePages
+    }
+
     // field values set through the indexer are kept once Update() is called
     public class SPListItem
     {
@@ -175,6 +189,12 @@ namespace Microsoft.SharePoint
             }
         }
 
+        // items inherit the web's rights
+        public bool DoesUserHavePermissions(SPUser user, SPBasePermissions permissions)
+        {
+            return user != null && user.IsSiteAdmin;
+        }
+
         public void Update()
         {
             lock (values)
@@ -187,14 +207,16 @@ namespace Microsoft.SharePoint
 
     public class SPUser
     {
-        public SPUser(int id, string name)
+        public SPUser(int id, string name, bool isSiteAdmin)
         {
             ID = id;
             Name = name;
+            IsSiteAdmin = isSiteAdmin;
         }
 
         public int ID { get; private set; }
         public string Name { get; private set; }
+        public bool IsSiteAdmin { get; private set; }
     }
 
     public static class SPSecurity
