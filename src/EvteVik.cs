@@ -530,7 +530,7 @@ namespace BellaRen
                 {
                     odbConnection = new OleDbConnection(sc);
                     odbDataAdapter = new OleDbDataAdapter(qry, odbConnection);
-                    OleDbCommandBuilder odDataAdapterBuilder = new OleDbCommandBuilder(odbDataAdapter);
+                    OleDbCommandBuilder odbDataAdapterBuilder = new OleDbCommandBuilder(odbDataAdapter);
                     ds = new DataSet();
                     odbDataAdapter.Fill(ds, dbTable);	
                     dt = ds.Tables[0];
@@ -1408,7 +1408,7 @@ namespace BellaRen
                     {
                         OleDbConnection odbConnection = new OleDbConnection(sc);
                         OleDbDataAdapter odbDataAdapter = new OleDbDataAdapter(qry, odbConnection);
-                        OleDbCommandBuilder odDataAdapterBuilder = new OleDbCommandBuilder(odbDataAdapter);
+                        OleDbCommandBuilder odbDataAdapterBuilder = new OleDbCommandBuilder(odbDataAdapter);
                         odbDataAdapter.Fill(ds, dbTable);
                         DataTable dt = ds.Tables[0];
                         DataRow dr = dt.Rows[0];
@@ -1860,16 +1860,16 @@ namespace BellaRen
                 string[] Options = options.Split('|');
                 foreach (string opt in Options)
                 {
-                    string optLower = opt;
+                    string optName = opt;
                     string optVal = "";
-                    int p = optLower.IndexOf("=");
+                    int p = optName.IndexOf("=");
                     if (p > 0)
                     {
-                        optVal = optLower.Substring(p + 1);
-                        optLower = optLower.Substring(0, p);
+                        optVal = optName.Substring(p + 1);
+                        optName = optName.Substring(0, p);
                     }
                     
-                    switch (optLower.ToLower())
+                    switch (optName.ToLower())
                     {
                         case "addnew":
                             addNew = optVal == "1";
@@ -1989,7 +1989,7 @@ namespace BellaRen
                         default:
                             break;
                     }
-                    dmp += "<li>Option " + optLower + "=" + optVal;
+                    dmp += "<li>Option " + optName + "=" + optVal;
                 }
             }
             catch (Exception exc)
@@ -2032,7 +2032,7 @@ namespace BellaRen
                 idColumn = idColumn.Substring(1);
                 foreach (string qcol in HttpContext.Current.Request.QueryString)
                 {
-                    idColumn = idColumn.Replace("{" + qcol + "}", HttpContext.Current.Request.QueryString[qcol].ToString().Replace("'", "''"));
+                    idColumn = idColumn.Replace("{" + qcol + "}", HttpContext.Current.Request.QueryString[qcol].Replace("'", "''"));
                     mode = 1;
                 }
                 if (trace) dmp += "<li>ID Column=" + idColumn;
@@ -2057,15 +2057,15 @@ namespace BellaRen
 
             // handle web part manager (only on non Dialog pages)
             bool isDesigned = false;
-            bool isModalDialog = false;
+            bool hasWebPartManager = false;
             if (!isAspxDialog)
             {
                 try 
                 {
                     WebPartManager current = System.Web.UI.WebControls.WebParts.WebPartManager.GetCurrentWebPartManager(Page);
-                    isModalDialog = (current != null);
+                    hasWebPartManager = (current != null);
 
-                    if (isModalDialog)
+                    if (hasWebPartManager)
                     {
                         // in edit mode?
                         if (current.DisplayMode == System.Web.UI.WebControls.WebParts.WebPartManager.EditDisplayMode)
@@ -2246,9 +2246,9 @@ namespace BellaRen
                 if (!string.IsNullOrEmpty(dbTable))
                 {
                     int ec = 0;
-                    string ecn = "";
+                    string idQuote = "";
                     bool isN = int.TryParse(recID, out ec);
-                    if (!isN) ecn = "'";
+                    if (!isN) idQuote = "'";
                     string safeRecID = (recID ?? "").Replace("'", "''");
                     //=============================================================================
 
@@ -2350,8 +2350,8 @@ namespace BellaRen
                         }
                         else
                         {
-                            qry += " WHERE " + idColumn + "=" + ecn + safeRecID + ecn; // column equals the record ID
-                            updateQry += " WHERE " + idColumn + "=" + ecn + safeRecID + ecn;
+                            qry += " WHERE " + idColumn + "=" + idQuote + safeRecID + idQuote; // column equals the record ID
+                            updateQry += " WHERE " + idColumn + "=" + idQuote + safeRecID + idQuote;
                         }
                     }
                     //=============================================================================
@@ -2424,7 +2424,6 @@ namespace BellaRen
                             try
                             {
                                 //  dropdown labels are displayed above the control
-                                Layouts thisLayout = layout;
                                 string tdOpen = "</td><td class=aeformcontrol>";
                                 string curTab = "";
                                 string lastTab = "";
@@ -2438,7 +2437,7 @@ namespace BellaRen
                                 {
                                     if (HttpContext.Current.User != null && HttpContext.Current.User.Identity.Name != null)
                                     {
-                                        thisuserid = HttpContext.Current.User.Identity.Name.ToString();
+                                        thisuserid = HttpContext.Current.User.Identity.Name;
                                         if (thisuserid.Contains("w|"))
                                         {
                                             int p = thisuserid.LastIndexOf("w|");
@@ -2508,7 +2507,7 @@ namespace BellaRen
                                         // replace passed querystring column names
                                         foreach (string qcol in HttpContext.Current.Request.QueryString)
                                         {
-                                            headerText = headerText.Replace("[" + qcol + "]", HttpUtility.HtmlEncode(HttpContext.Current.Request.QueryString[qcol].ToString()));
+                                            headerText = headerText.Replace("[" + qcol + "]", HttpUtility.HtmlEncode(HttpContext.Current.Request.QueryString[qcol]));
                                         }
                                     }
 
@@ -2589,7 +2588,7 @@ namespace BellaRen
                                             if (fsc[colNbr] != curTab) curTab = fsc[colNbr];
                                         }
                                         fldHdrTag += "'>";
-                                        string tdLabelOpen = fldHdrTag + "<td" + labelNowrap + " class=aeformlabel valign=top>"; if (thisLayout == Layouts.Rightadjust) { tdLabelOpen = fldHdrTag + "<td" + labelNowrap + " class=aeformlabel valign=top align=right>"; }
+                                        string tdLabelOpen = fldHdrTag + "<td" + labelNowrap + " class=aeformlabel valign=top>"; if (layout == Layouts.Rightadjust) { tdLabelOpen = fldHdrTag + "<td" + labelNowrap + " class=aeformlabel valign=top align=right>"; }
                                         this.Controls.Add(new LiteralControl(tdLabelOpen));
 
                                         // optional field properties (overwrite global properties)
@@ -2708,7 +2707,7 @@ namespace BellaRen
                                                         }
                                                         foreach (string qcol in HttpContext.Current.Request.QueryString)
                                                         {
-                                                            lookupSQL = lookupSQL.Replace("{" + qcol + "}", HttpContext.Current.Request.QueryString[qcol].ToString().Replace("'", "''"));
+                                                            lookupSQL = lookupSQL.Replace("{" + qcol + "}", HttpContext.Current.Request.QueryString[qcol].Replace("'", "''"));
                                                         }
                                                     }
                                                     else if (mode == 2 && lookupSQL.Contains("{"))
@@ -2716,7 +2715,7 @@ namespace BellaRen
                                                         // replace passed querystring column names (e.g. prefill)
                                                         foreach (string qcol in HttpContext.Current.Request.QueryString)
                                                         {
-                                                            lookupSQL = lookupSQL.Replace("{" + qcol + "}", HttpContext.Current.Request.QueryString[qcol].ToString().Replace("'", "''"));
+                                                            lookupSQL = lookupSQL.Replace("{" + qcol + "}", HttpContext.Current.Request.QueryString[qcol].Replace("'", "''"));
                                                         }
                                                         if (lookupSQL.Contains("{"))
                                                         {
@@ -2874,8 +2873,7 @@ namespace BellaRen
                                                         if (myDataSet.Tables[0].Columns.Count >= 3)
                                                         {
                                                             DataView dv = myDataSet.Tables[0].DefaultView;
-                                                            int cnt = dv.Count;
-                                                            if (trace) dmp += "<br>Nbr Checkboxes=" + cnt;
+                                                            if (trace) dmp += "<br>Nbr Checkboxes=" + dv.Count;
                                                             for (int k = 0; k < dv.Count; k++)
                                                             {
                                                                 if (trace) dmp += "<br>Checkbox preset:" + dv[k][0].ToString() + "=" + dv[k][2].ToString();
@@ -2907,9 +2905,9 @@ namespace BellaRen
                                                             DataView dv = myDataSet.Tables[0].DefaultView;
                                                             for (int k = 0; k < dv.Count; k++)
                                                             {
-                                                                string rgb = dv[k][4].ToString();
-                                                                if (trace) dmp += "|Enabled:" + rgb;
-                                                                if (rgb=="False")
+                                                                string enabled = dv[k][4].ToString();
+                                                                if (trace) dmp += "|Enabled:" + enabled;
+                                                                if (enabled=="False")
                                                                 {
                                                                     chck[colNbr].Items[k].Enabled=false;
                                                                 }
@@ -3254,7 +3252,7 @@ namespace BellaRen
                                                     // replace a {parameters} from the posted form when in edit mode and from the querystring if in add-mode
                                                     foreach (string qcol in HttpContext.Current.Request.QueryString)
                                                     {
-                                                        preset[colNbr] = preset[colNbr].Replace("{" + qcol + "}", HttpContext.Current.Request.QueryString[qcol].ToString());
+                                                        preset[colNbr] = preset[colNbr].Replace("{" + qcol + "}", HttpContext.Current.Request.QueryString[qcol]);
                                                     }
                                                     if (trace) dmp += "/Preset=" + preset[colNbr];
                                                     tbox[colNbr].Text = preset[colNbr];
@@ -3323,7 +3321,7 @@ namespace BellaRen
                                                     // replace a {parameters} from the posted form when in edit mode and from the querystring if in add-mode
                                                     foreach (string qcol in HttpContext.Current.Request.QueryString)
                                                     {
-                                                        preset[colNbr] = preset[colNbr].Replace("{" + qcol + "}", HttpContext.Current.Request.QueryString[qcol].ToString());
+                                                        preset[colNbr] = preset[colNbr].Replace("{" + qcol + "}", HttpContext.Current.Request.QueryString[qcol]);
                                                     }
                                                     if (preset[colNbr]=="1") {
                                                         cbox[colNbr].Checked = true;   // preset checked in addmode
@@ -3480,7 +3478,7 @@ namespace BellaRen
                                                             // replace a {parameters} from the querystring when in add-mode
                                                             foreach (string qcol in HttpContext.Current.Request.QueryString)
                                                             {
-                                                                preset[colNbr] = preset[colNbr].Replace("{" + qcol + "}", HttpContext.Current.Request.QueryString[qcol].ToString());
+                                                                preset[colNbr] = preset[colNbr].Replace("{" + qcol + "}", HttpContext.Current.Request.QueryString[qcol]);
                                                             }
 
                                                             // try explicit date preset from (url) parameter
@@ -3492,7 +3490,7 @@ namespace BellaRen
                                                     }
                                                 }
                                                 if (isHidden) {
-                                                   ((Control)dtc[colNbr]).Visible=false;
+                                                   dtc[colNbr].Visible=false;
                                                 }
                                             }
                                             catch (Exception exc)
@@ -3684,12 +3682,12 @@ namespace BellaRen
             if (!isAspxDialog)
             {
                 // finish initial webpart settings ========================
-                bool isModalDialog = false;
+                bool hasWebPartManager = false;
                 try
                 {
                     WebPartManager current = System.Web.UI.WebControls.WebParts.WebPartManager.GetCurrentWebPartManager(Page);
-                    isModalDialog = (current != null);
-                    if (isModalDialog)
+                    hasWebPartManager = (current != null);
+                    if (hasWebPartManager)
                     {
                         // in edit mode?
                         if (current.DisplayMode == System.Web.UI.WebControls.WebParts.WebPartManager.EditDisplayMode)
@@ -3703,7 +3701,7 @@ namespace BellaRen
                             // store password in innerpassword
                             this.InnerPassword = this._Password;
                             this._Password = "***";
-                            if (isModalDialog) this.SetPersonalizationDirty();
+                            if (hasWebPartManager) this.SetPersonalizationDirty();
                         }
                     }
                 }
@@ -3716,7 +3714,7 @@ namespace BellaRen
                 if (InstallDate == DateTime.MinValue)
                 {
                     InstallDate = System.DateTime.Now;
-                    if (isModalDialog)
+                    if (hasWebPartManager)
                     {
                         SetPersonalizationDirty();
                     }
@@ -3830,8 +3828,8 @@ namespace BellaRen
                 if (!string.IsNullOrEmpty(dtcDurationName))
                 {
                     string validateDur = "function validateDuration(sender,args) {\n";
-                    validateDur += " var hh = document.getElementById('" + ((Control)dtc[dtcDurationId]).FindControl(dtcDurationName + "DateHours").ClientID + "').value;\n";
-                    validateDur += " var mm = document.getElementById('" + ((Control)dtc[dtcDurationId]).FindControl(dtcDurationName + "DateMinutes").ClientID + "').value;\n";
+                    validateDur += " var hh = document.getElementById('" + dtc[dtcDurationId].FindControl(dtcDurationName + "DateHours").ClientID + "').value;\n";
+                    validateDur += " var mm = document.getElementById('" + dtc[dtcDurationId].FindControl(dtcDurationName + "DateMinutes").ClientID + "').value;\n";
                     validateDur += " var okay = (hh.indexOf('00') < 0) || (mm.indexOf('00') < 0);\n";
                     validateDur += " args.IsValid = okay;\n";
                     validateDur += "}";
